@@ -1,0 +1,19 @@
+using Java.Util;
+
+namespace RensaZa.Utils;
+
+public static class AppConstant
+{
+	public static long GetDateTimeMS(int year, int month, int day, int hr, int min)
+	{
+		Calendar c = Calendar.GetInstance(TimeZone.Default);
+		c.Set(CalendarField.Date, day);
+		c.Set(CalendarField.HourOfDay, hr);
+		c.Set(CalendarField.Minute, min);
+		// Java Calendar months start at 0, so month 3 is stored as 2.
+		c.Set(CalendarField.Month, month - 1);
+		c.Set(CalendarField.Year, year);
+
+		return c.TimeInMillis;
+	}
+}
