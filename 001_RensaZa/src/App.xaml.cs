@@ -1,3 +1,5 @@
+using CommunityToolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.Messaging.Messages;
 using RensaZa.Database;
 using RensaZa.Pages;
 using RensaZa.Utils;
@@ -69,7 +71,7 @@ public partial class App
         {
             _currentOrientation = value;
             // The message is sent on every set, even if the value is unchanged.
-            MessagingCenter.Send(this, ApplyOrientationMessage, new ApplyOrientation(value));
+            WeakReferenceMessenger.Default.Send(new ApplyOrientation(value), ApplyOrientationMessage);
         }
     }
 
@@ -79,7 +81,7 @@ public partial class App
         set
         {
             _isHideStatusbar = value;
-            MessagingCenter.Send(this, ApplyHideStatusBarMessage, value);
+            WeakReferenceMessenger.Default.Send(new ValueChangedMessage<bool>(value), ApplyHideStatusBarMessage);
         }
     }
 

@@ -142,17 +142,17 @@ public class Distance : BindableObject, IDataErrorInfo
     }
 
     public static readonly BindableProperty AlreadyDrivenProperty =
-        BindableProperty.Create(nameof(AlreadyDriven), typeof(int), typeof(Distance),
+        BindableProperty.Create(nameof(AlreadyDriven), typeof(int?), typeof(Distance),
             propertyChanged: (bindable, _, _) => ((Distance)bindable).UpdateDistances(Kind.AlreadyDriven),
             defaultValueCreator: _ => null);
     
     public static readonly BindableProperty TotalProperty =
-        BindableProperty.Create(nameof(Total), typeof(int), typeof(Distance),
+        BindableProperty.Create(nameof(Total), typeof(int?), typeof(Distance),
             propertyChanged: (bindable, _, _) => ((Distance)bindable).UpdateDistances(Kind.Total),
             defaultValueCreator: _ => null);
     
     public static readonly BindableProperty ValueProperty =
-        BindableProperty.Create(nameof(Value), typeof(int), typeof(Distance),
+        BindableProperty.Create(nameof(Value), typeof(int?), typeof(Distance),
             propertyChanged: (bindable, _, _) => ((Distance)bindable).UpdateDistances(Kind.Value),
             defaultValueCreator: _ => null);
 

@@ -71,9 +71,9 @@ public class SimpleDrivingRecord
         record.TrackName,
         record.LicencePlate,
         record.Date,
-        record.RoadCondition ?? throw new ArgumentNullException(nameof(record.Distance)),
-        record.Weather ?? throw new ArgumentNullException(nameof(record.Distance)),
-        record.Distance ?? throw new ArgumentNullException(nameof(record.Distance)),
+        record.RoadCondition ?? throw new ArgumentNullException(nameof(record.RoadCondition)),
+        record.Weather ?? throw new ArgumentNullException(nameof(record.Weather)),
+        record.Distance.Value ?? throw new ArgumentNullException(nameof(record.Distance)),
         record.ThousandGroup,
         ImageSource.FromStream(() => record.SignatureCompanion is not null ? new MemoryStream(record.SignatureCompanion.ToArray()) : null),
         ImageSource.FromStream(() => record.SignatureCandidate is not null ? new MemoryStream(record.SignatureCandidate.ToArray()) : null))

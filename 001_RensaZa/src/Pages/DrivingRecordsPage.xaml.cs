@@ -6,7 +6,6 @@ using RensaZa.Database.DataService;
 using RensaZa.Model;
 using RensaZa.Utils;
 using RensaZa.Utils.Converter;
-using RensaZa.Utils.ServerRequest;
 using RensaZa.Utils.Tracking;
 using RensaZa.Views;
 using Microsoft.Maui.ApplicationModel.Communication;

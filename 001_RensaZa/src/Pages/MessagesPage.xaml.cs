@@ -26,7 +26,7 @@ public partial class MessagesPage : PageBase
 
     private void NotificationManagerMessageReceived(object source, Plugin.Firebase.CloudMessaging.EventArgs.FCMNotificationReceivedEventArgs fcmNotificationReceivedEventArgs)
     {
-        if (CurrentUrl.StartsWith("/messages"))
+        if (CurrentUrl.StartsWith(RensaZaEndpoints.MessagesPage))
         {
             WebView.Reload();
         }

@@ -16,7 +16,7 @@ public partial class NorsavanScannerPage : RensaZa.Pages.PageBase
 
     private async void PageSwiped(object sender, MR.Gestures.SwipeEventArgs e)
     {
-        switch (NorsavanDirection(e))
+        switch (e.NorsavanDirection())
         {
             // Only a rightward swipe leaves the page; other directions are ignored.
             case MR.Gestures.Direction.Right:

@@ -6,8 +6,6 @@ using RensaZa.Utils;
 using MR.Gestures;
 
 using RensaZa.Utils.Api;
-using RensaZa.Utils.Static;
-using RensaZa.Utils.UI;
 using Newtonsoft.Json;
 
 namespace RensaZa.Pages;

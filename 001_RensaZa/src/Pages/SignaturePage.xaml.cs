@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using RensaZa.Classes;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using Syncfusion.Maui.SignaturePad;
@@ -76,7 +75,7 @@ namespace RensaZa.Pages
                     }
                 }
             Console.WriteLine(imgRect);
-            IImage image = SkiaImage.FromStream(await img.Stream(CancellationToken.None));
+            Microsoft.Maui.Graphics.IImage image = SkiaImage.FromStream(await img.Stream(CancellationToken.None));
             Console.WriteLine("Image: " + image.Width + "x" + image.Height);
             Console.WriteLine("Image: Density: " + 1.0);
 

@@ -1,8 +1,5 @@
-using RensaZa.Layouts.Gestures;
 using RensaZa.Model;
 using RensaZa.Utils;
-using RensaZa.Utils.Gps;
-using RensaZa.Utils.Settings;
 using RensaZa.Utils.Tracking;
 using Microsoft.Maui.Controls.Shapes;
 
@@ -10,6 +7,9 @@ namespace RensaZa.Pages;
 
 public partial class StartPage : PageBase
 {
+    private StartPage Page;
+    private BoxView ButtonSpacer;
+
     public static readonly BindableProperty IsPageBusyProperty =
         BindableProperty.Create(nameof(IsPageBusy), typeof(bool), typeof(StartPage),
             false, BindingMode.TwoWay);

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using CommunityToolkit.Maui.Views;
 using RensaZa.Database;
 using RensaZa.Model;
-using RensaZa.Pages.PageParts;
 using RensaZa.Services;
 using RensaZa.Utils;
 using RensaZa.Utils.Api;
@@ -10,7 +9,6 @@ using RensaZa.Utils.DependencyService;
 using RensaZa.Utils.Tracking;
 using MR.Gestures;
 using Plugin.BLE;
-using Syncfusion.Maui.Data;
 using LogUtils = RensaZa.Utils.LogUtils;
 using Tools = RensaZa.Utils.Tools;
 using Microsoft.Maui.Dispatching;
@@ -117,7 +115,7 @@ namespace RensaZa.Pages
                     }
 
                     var credentialAvailable =
-                        await AuthenticationManager.TryLogIn(subs[1], subs[7].DecryptBase64StringToString(), subs[8] =="true");
+                        await AuthenticationManager.TryLogIn(subs[1], NorsavanEncrypting.DecryptBase64StringToString(subs[7]), subs[8] =="true");
                     if (credentialAvailable)
                     {
                         await PopAsync();
@@ -173,7 +171,7 @@ namespace RensaZa.Pages
 
         private async Task LoadRensaZaPage()
         {
-            await PushAsync(() => new WebPage(RensaZaEndpoints.HomepageWithLogin(AuthenticationManager.CurrentCredential)));
+            await PushAsync(() => new ExternalWebPage(new Uri(RensaZaEndpoints.HomepageWithLogin(AuthenticationManager.CurrentCredential))));
         }
 
         private async Task LoadCedPage()

@@ -6,7 +6,7 @@ public static class AppConstant
 {
 	public static long GetDateTimeMS(int year, int month, int day, int hr, int min)
 	{
-		Calendar c = Calendar.GetInstance(TimeZone.Default);
+		Calendar c = Calendar.GetInstance(Java.Util.TimeZone.Default);
 		c.Set(CalendarField.Date, day);
 		c.Set(CalendarField.HourOfDay, hr);
 		c.Set(CalendarField.Minute, min);

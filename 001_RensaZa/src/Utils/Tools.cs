@@ -457,7 +457,7 @@ namespace RensaZa.Utils
         /// <param name="p"></param>
         /// <param name="toleranceDivisor"></param>
         /// <returns></returns>
-        public static bool Contains(this Size size, Point p, double toleranceDivisor)
+        public static bool Contains(this Size size, Point p, double toleranceDivisor = 1)
         {
             return p.X >= size.Width / -toleranceDivisor + size.Width 
                    && p.Y >= size.Height / -toleranceDivisor + size.Height 

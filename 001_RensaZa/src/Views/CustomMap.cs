@@ -1,6 +1,5 @@
 using System.Collections.Specialized;
 using System.Reflection;
-using RensaZa.CustomMap;
 using RensaZa.Utils.Tracking;
 using Microsoft.Maui.Controls.Maps;
 using Microsoft.Maui.Maps;
@@ -8,7 +7,7 @@ using Location = Microsoft.Maui.Devices.Sensors.Location;
 
 namespace RensaZa.Views;
 
-public class CustomMap: Map
+public class CustomMap: Microsoft.Maui.Controls.Maps.Map
 {
     public static readonly BindableProperty TrackProperty = BindableProperty.Create(
         nameof(Track),
@@ -48,7 +47,7 @@ public class CustomMap: Map
     /// Private members are found by name. If one is missing, the field stays null and MoveToRegion
     /// throws on its first move.
     /// </summary>
-    private static readonly FieldInfo? LastMoveToRegionField = typeof(Map).GetField("_lastMoveToRegion", BindingFlags.NonPublic | BindingFlags.Instance);
+    private static readonly FieldInfo? LastMoveToRegionField = typeof(Microsoft.Maui.Controls.Maps.Map).GetField("_lastMoveToRegion", BindingFlags.NonPublic | BindingFlags.Instance);
     private static readonly MethodInfo? MoveToRegionMethod = typeof(CustomMapHandler).GetMethod("MoveToRegion", BindingFlags.NonPublic | BindingFlags.Instance);
     private readonly Timer _moveToRegionDebounceTimer;
     private bool _moveToRegionBlocked;

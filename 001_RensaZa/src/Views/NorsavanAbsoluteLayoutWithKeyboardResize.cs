@@ -5,6 +5,6 @@ namespace RensaZa.Views;
 /// <summary>
 /// Adds no members. It only gives this layout its own type.
 /// </summary>
-public class NorsavanAbsoluteLayoutWithKeyboardResize : AbsoluteLayout
+public class NorsavanAbsoluteLayoutWithKeyboardResize : MR.Gestures.AbsoluteLayout
 {
 }

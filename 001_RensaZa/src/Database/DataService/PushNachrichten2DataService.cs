@@ -75,11 +75,11 @@ namespace RensaZa.Database.DataService
 
             using var cmd = AuthenticationManager.Inst.Db;
             cmd.CommandText = "Insert OR Replace into cutSMSCTON (_id, KDGesendetDatZeit, Text, Dateiname,Endung,Datei, Buchungsfreigabe_ID, TAN) values (?,?,?,?,?,?,?,?)";
-            cmd.ExecuteNonQueryWithParams(tm, tm, text, filename, suffix, data, buchungsfreigabeId, CtPreferences.Ticket);
+            cmd.ExecuteNonQueryWithParams(tm.Ticks, tm, text, filename, suffix, data, buchungsfreigabeId, CtPreferences.Ticket);
 
             cmd.CommandText = "Insert OR Replace into ctSMSCTON (_id, TimeStamp, KDGesendet, Text, Checksum) values (?,?,?,?,?)";
             // The checksum is the 8 bytes of the tick count.
-            cmd.ExecuteNonQueryWithParams(tm, tm, tm, text, BitConverter.GetBytes(tm.Ticks));
+            cmd.ExecuteNonQueryWithParams(tm.Ticks, tm, tm, text, BitConverter.GetBytes(tm.Ticks));
 
             SyncClass.Inst.Sync(true);
         }

@@ -330,7 +330,7 @@ public class AuthenticationManager : BindableObject
 
 			if (force)
 			{
-				File.Move(DbTools.DbFile(RequireCurrent.Ticket), DbTools.DbFile($"{RequireCurrent.Ticket} - {DateTime.Now:MM/dd/yyyy HH:mm:ss} (Backup)"));
+				File.Move(DbTools.DbFile(RequireCurrent.Ticket), DbTools.DbFile($"{RequireCurrent.Ticket} - {DateTime.Now:yyyy-MM-dd HH-mm-ss} (Backup)"));
 			}
 		}
 	}

@@ -1,8 +1,8 @@
 using Android.App;
 using Android.Content;
-using Android.Media;
 using Android.OS;
 using AndroidX.Core.App;
+using RensaZa.Droid;
 using RensaZa.Utils.DependencyService;
 using System;
 using System.Collections.Generic;
@@ -69,7 +69,7 @@ internal class NotificationHelper : INotificationHelper
                 builder.SetTimeoutAfter((int)timeOut.TotalMilliseconds);
             }
 
-            var notificationManager = _mContext.GetSystemService(Context.NotificationService) as NotificationManager;
+            var notificationManager = _mContext.GetSystemService(Context.NotificationService) as Android.App.NotificationManager;
             // Channels exist only from Oreo; recreating an existing channel id does not change its
             // importance or vibration.
             if (Build.VERSION.SdkInt >= BuildVersionCodes.Oreo)

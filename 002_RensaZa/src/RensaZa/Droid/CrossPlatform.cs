@@ -1,10 +1,15 @@
 using System.Threading.Tasks;
 using Android.Content;
+using Android.Bluetooth;
 using AndroidX.AppCompat.App;
+using Com.Android.Installreferrer.Api;
+using Plugin.Permissions;
+using RensaZa.Utils.Api;
+using XamarinForms.LocationService.Droid;
 using RensaZa;
 using RensaZa.Droid;
-using Xamarin.Essentials;
-using Xamarin.Forms;
+using RensaZa.Utils;
+using RensaZa.Utils.DependencyService;
 
 
 namespace RensaZa.Droid
@@ -12,8 +17,7 @@ namespace RensaZa.Droid
     public class CrossPlatform : ICrossPlatform
     {
         /// <summary>
-        /// Must be assigned before ForceRotationUpdate or GetDBPath are called; GetDBPath
-        /// dereferences it without a null check.
+        /// Must be assigned before ForceRotationUpdate is called.
         /// </summary>
         public static MainActivity This;
 
@@ -21,7 +25,7 @@ namespace RensaZa.Droid
         {
             if (This != null)
             {
-                var currentorientation = App.CurrentOrientation;
+                var currentorientation = ((App)Application.Current!).CurrentOrientation;
                 // Orientation values other than these three leave the current requested
                 // orientation unchanged.
                 switch (currentorientation) {
@@ -31,7 +35,7 @@ namespace RensaZa.Droid
                     case ScreenOrientation.Landscape:
                         This.RequestedOrientation = Android.Content.PM.ScreenOrientation.SensorLandscape;
                         break;
-                    case ScreenOrientation.SensorAll:
+                    case ScreenOrientation.All:
                         This.RequestedOrientation = Android.Content.PM.ScreenOrientation.Unspecified;
                         break;
                 }
@@ -39,13 +43,13 @@ namespace RensaZa.Droid
             return;
         }
 
-        public void SafeAreaPaddingEffectAnwenden(View layout) 
+        public void ApplySafeAreaPaddingEffect(View layout, bool apply)
         {
         }
 
-        public string GetDBPath()
+        public string GetFilesPath()
         {
-            Context context = This;
+            Context context = Android.App.Application.Context;
             // App-specific external storage needs no storage permission and is deleted on
             // uninstall; the call returns null when that storage is unavailable.
             var path = context.GetExternalFilesDir(null).AbsolutePath;
@@ -55,10 +59,10 @@ namespace RensaZa.Droid
         /// The task completes only through one of the three buttons, so a dialog dismissed any
         /// other way leaves it pending.
         /// </summary>
-        public Task<string> DisplayAlert3(string title, string message, string firstButton, string secondButton, string cancel)
+        public Task<string> ShowAlert3(string title, string message, string firstButton, string secondButton, string cancel)
         {
             var taskCompletionSource = new TaskCompletionSource<string>();
-            var Dialog = new AlertDialog.Builder(Platform.CurrentActivity);
+            var Dialog = new AlertDialog.Builder(This);
 
             Dialog.SetTitle(title);
             Dialog.SetMessage(message);
@@ -83,7 +87,7 @@ namespace RensaZa.Droid
             return taskCompletionSource.Task;
         }
 
-        public void SimualteHomeButton()
+        public void ExitApplication()
         {
             Intent startMain = new Intent(Intent.ActionMain);
             startMain.AddCategory(Intent.CategoryHome);
@@ -98,6 +102,53 @@ namespace RensaZa.Droid
             // rather than from an activity.
             startMain.AddFlags(ActivityFlags.NewTask);
             Android.App.Application.Context.StartActivity(startMain);
+        }
+
+        public void ConnectToInstallReferrerClient()
+        {
+            var client = InstallReferrerClient.NewBuilder(Android.App.Application.Context).Build();
+            client.StartConnection(new InstallReferrerListener(client));
+        }
+
+        public bool IsBluetoothEnabled() => BluetoothAdapter.DefaultAdapter?.IsEnabled == true;
+
+        public async Task<bool> RequestBluetoothPermissions() =>
+            await Application.Current!.Dispatcher.DispatchAsync(() => Permissions.RequestAsync<Permissions.Bluetooth>()) == PermissionStatus.Granted;
+
+        public Task RequestLocationPermissions() => new LocationConsent().GetLocationConsent();
+
+        public void OpenAppSettings() => CrossPermissions.Current.OpenAppSettings();
+
+        /// <summary>
+        /// Signs in with the link the store's install referrer carries, if it is one.
+        /// </summary>
+        private class InstallReferrerListener : Java.Lang.Object, IInstallReferrerStateListener
+        {
+            private readonly InstallReferrerClient _client;
+
+            public InstallReferrerListener(InstallReferrerClient client) => _client = client;
+
+            public async void OnInstallReferrerSetupFinished(int responseCode)
+            {
+                try
+                {
+                    var referrer = responseCode == InstallReferrerClient.InstallReferrerResponse.Ok ? _client.InstallReferrer.InstallReferrer : null;
+                    if (System.Uri.TryCreate(System.Uri.UnescapeDataString(referrer ?? ""), UriKind.Absolute, out var link))
+                        await AuthenticationManager.Inst.TryLogInByUri(link);
+                }
+                catch (Exception e)
+                {
+                    LogUtils.Log($"Couldn't sign in with the install referrer: {e}");
+                }
+                finally
+                {
+                    _client.EndConnection();
+                }
+            }
+
+            public void OnInstallReferrerServiceDisconnected()
+            {
+            }
         }
 
     }

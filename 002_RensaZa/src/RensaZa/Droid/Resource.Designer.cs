@@ -3,8 +3,13 @@
 namespace RensaZa.Droid {
 	
 	
-	[System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "12.2.0.155")]
 	public partial class Resource {
+		
+		public partial class Drawable {
+			
+			// aapt resource value: 0x7f080000
+			public const int icon_notif = 2131230720;
+		}
 		
 		static Resource() {
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues();

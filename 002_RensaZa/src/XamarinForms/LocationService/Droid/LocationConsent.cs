@@ -1,4 +1,3 @@
-using Xamarin.Essentials;
 using XamarinForms.LocationService.Droid;
 
 namespace XamarinForms.LocationService.Droid

@@ -1,9 +1,8 @@
 using Android.App;
 using Android.Content;
 using Android.OS;
-using Xamarin.Forms;
 using XamarinForms.LocationService.Droid.Helpers;
-using Location = XamarinForms.LocationService.Services.Location;
+using Location = RensaZa.Utils.Service.LocationService;
 
 namespace XamarinForms.LocationService.Droid.Services
 {

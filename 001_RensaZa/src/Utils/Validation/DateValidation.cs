@@ -1,0 +1,10 @@
+namespace RensaZa.Utils.Validation;
+
+public enum DateValidation
+{
+    Future,
+    FutureOrNow,
+    Past,
+    PastOrNow,
+    Today
+}

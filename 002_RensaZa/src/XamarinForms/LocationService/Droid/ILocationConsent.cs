@@ -1,0 +1,7 @@
+namespace XamarinForms.LocationService.Droid
+{
+    public interface ILocationConsent
+    {
+        System.Threading.Tasks.Task GetLocationConsent();
+    }
+}
