@@ -16,12 +16,29 @@ namespace Microsoft.Maui
 
         public override void OnCreate()
         {
+            Microsoft.Maui.Controls.DependencyService.Register<Microsoft.Maui.Controls.Internals.IFontNamedSizeService, FontNamedSizeService>();
             Current = this;
             IPlatformApplication.Current = this;
             Services = CreateMauiApp().Services;
             Application = Services.GetRequiredService<IApplication>();
             base.OnCreate();
         }
+    }
+
+    /// <summary>Android's sizes for the named font sizes.</summary>
+    internal class FontNamedSizeService : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+    {
+        public double GetNamedSize(Microsoft.Maui.Controls.NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            Microsoft.Maui.Controls.NamedSize.Micro => 10,
+            Microsoft.Maui.Controls.NamedSize.Small or Microsoft.Maui.Controls.NamedSize.Header => 14,
+            Microsoft.Maui.Controls.NamedSize.Medium => 17,
+            Microsoft.Maui.Controls.NamedSize.Large => 22,
+            Microsoft.Maui.Controls.NamedSize.Body or Microsoft.Maui.Controls.NamedSize.Subtitle => 16,
+            Microsoft.Maui.Controls.NamedSize.Title => 24,
+            Microsoft.Maui.Controls.NamedSize.Caption => 12,
+            _ => 14
+        };
     }
 
     public class MauiAppCompatActivity : AndroidX.AppCompat.App.AppCompatActivity
@@ -32,6 +49,9 @@ namespace Microsoft.Maui
         {
             base.OnCreate(savedInstanceState);
             _window = MauiApplication.Current.Application.CreateWindow(null);
+            var handler = new ActivityWindowHandler(this);
+            handler.SetMauiContext(new MauiContext(MauiApplication.Current.Services));
+            _window.Handler = handler;
             _window.Created();
             _window.Activated();
         }
@@ -47,6 +67,16 @@ namespace Microsoft.Maui
             base.OnPause();
             _window?.Stopped();
         }
+    }
+
+    /// <summary>Connects the window to the activity that shows it; its context serves animations and handlers.</summary>
+    internal class ActivityWindowHandler : Microsoft.Maui.Handlers.ElementHandler<IWindow, Android.App.Activity>
+    {
+        private readonly Android.App.Activity _activity;
+
+        public ActivityWindowHandler(Android.App.Activity activity) : base(new PropertyMapper<IWindow, ActivityWindowHandler>()) => _activity = activity;
+
+        protected override Android.App.Activity CreatePlatformElement() => _activity;
     }
 }
 
