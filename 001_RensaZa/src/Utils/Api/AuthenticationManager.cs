@@ -81,6 +81,7 @@ public class AuthenticationManager : BindableObject
 	public Credential RequireCurrent => CurrentCredential ?? throw new ArgumentException("Current Credential isn't available");
 
 	private SqliteConnection _connection;
+	private string _licenceRequestedFor;
 
 	public static readonly BindableProperty CurrentCredentialProperty = BindableProperty.Create(nameof(CurrentCredential), typeof(Credential), typeof(AuthenticationManager), null, BindingMode.OneWay, propertyChanged: (bindable, value, newValue) =>
 	{
@@ -279,7 +280,9 @@ public class AuthenticationManager : BindableObject
 		var licenceFile = CtPreferences.LicenceFile;
 		if (licenceFile == null)
 		{
-			Task.Run(RefreshLicence);
+			// Once per ticket: RefreshLicence ends in a sync, whose end reads the customisation again.
+			if (Interlocked.Exchange(ref _licenceRequestedFor, RequireCurrent.Ticket) != RequireCurrent.Ticket)
+				Task.Run(RefreshLicence);
 			return null;
 		}
 
