@@ -189,7 +189,7 @@ public sealed partial class Handset
     {
         var lines = new List<ScreenLine>();
         var page = CurrentPage;
-        foreach (var p in Window.Navigation.NavigationStack.Append(Window.Page).Append(page))
+        foreach (var p in Window.Page!.Navigation.NavigationStack.Append(Window.Page).Append(page))
             if (p != null) SetPlatformEnabled(p);
 
         var popups = new List<SfPopup>();
