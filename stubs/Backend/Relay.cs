@@ -128,7 +128,7 @@ public partial class Relay(Store store)
         foreach (Match m in LiteralPattern().Matches(text))
             values.Add(m.Groups["s"].Success ? m.Groups["s"].Value.Replace("''", "'")
                 : m.Groups["x"].Success ? Convert.FromHexString(m.Groups["x"].Value)
-                : m.Groups["n"].Success ? (m.Groups["n"].Value.Contains('.') ? double.Parse(m.Groups["n"].Value, CultureInfo.InvariantCulture) : long.Parse(m.Groups["n"].Value))
+                : m.Groups["n"].Success ? (m.Groups["n"].Value.Contains('.') ? (object)double.Parse(m.Groups["n"].Value, CultureInfo.InvariantCulture) : long.Parse(m.Groups["n"].Value))
                 : null);
         return values;
     }

@@ -277,6 +277,10 @@ public sealed partial class Handset
                 if (input.Content != null) Walk(input.Content, lines, popups, depth + 1);
                 if (input.HasError && !string.IsNullOrEmpty(input.ErrorText)) lines.Add(new ScreenLine("  ⚠ " + input.ErrorText, input));
                 return;
+            case Syncfusion.Maui.DataGrid.SfDataGrid grid:
+                foreach (var row in Descendants(grid).OfType<HorizontalStackLayout>())
+                    lines.Add(new ScreenLine(string.Join("  ", row.Children.OfType<Label>().Select(c => c.Text?.Trim())), row));
+                return;
             case SfCheckBox check:
                 lines.Add(new ScreenLine($"[{(check.IsChecked == true ? "x" : " ")}] {check.Text}", check, () => check.IsChecked = check.IsChecked != true));
                 return;
@@ -313,11 +317,11 @@ public sealed partial class Handset
                 return;
         }
 
-        var children = ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().ToList();
-        if (element is Views.GestureBorder && children.Count == 0)
-            lines.Add(new ScreenLine($"[{element.StyleId ?? "Fläche"}]", element));
-        foreach (var child in children)
+        var before = lines.Count;
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
             Walk(child, lines, popups, depth + 1);
+        if (element is Views.GestureBorder && lines.Count == before)
+            lines.Add(new ScreenLine($"[{element.StyleId ?? "Fläche"}]", element));
     }
 
     private IElementHandler AttachHandler(View view, Func<IElementHandler> create)

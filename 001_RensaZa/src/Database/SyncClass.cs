@@ -360,8 +360,9 @@ public class SyncClass : BindableObject
                 db.Parameters.AddWithValue("@max", totLen / blockLen);
                 db.ExecuteNonQuery();
 
-                db.CommandText = $"select count(*) as Anz from [{table}]";
-                // The parameters stay on this command, which is a fresh command per table.
+                // Rows saved here have no checksum yet; they are not in step with the server, so
+                // they do not count. The parameters stay on this command, a fresh one per table.
+                db.CommandText = $"select count(*) as Anz from [{table}] where checksum is not null";
                 tabOk = !((long)db.ExecuteScalar() == (totLen / blockLen));
             }
             else {

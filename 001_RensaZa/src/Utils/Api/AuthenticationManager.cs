@@ -75,7 +75,9 @@ public class AuthenticationManager : BindableObject
 	private static readonly string[] SupportedHosts = StageHosts.Concat(StableHosts).ToArray();
 
 	static AuthenticationManager _innerInstance;
-	public static AuthenticationManager Inst => _innerInstance ?? new AuthenticationManager();
+	static readonly object InstanceLock = new object();
+	// The sync worker, the UI thread and the first-start sign-in may ask at once; only one instance may exist.
+	public static AuthenticationManager Inst { get { lock (InstanceLock) return _innerInstance ?? new AuthenticationManager(); } }
 
 	public bool CredentialAvailable => CurrentCredential != null;
 	public Credential RequireCurrent => CurrentCredential ?? throw new ArgumentException("Current Credential isn't available");
