@@ -251,7 +251,7 @@ public sealed partial class Handset
                 if (popup.IsOpen) popups.Add(popup);
                 return;
             case Label label when !string.IsNullOrWhiteSpace(label.Text ?? label.FormattedText?.ToString()):
-                lines.Add(new ScreenLine(label.Text ?? label.FormattedText!.ToString(), label));
+                lines.Add(new ScreenLine((label.Text ?? label.FormattedText!.ToString()) + (label.TextColor?.ToArgbHex() == "#008000" ? " ✓" : ""), label));
                 return;
             case Entry entry:
                 lines.Add(new ScreenLine($"[Eingabe{(string.IsNullOrEmpty(entry.Placeholder) ? "" : " " + entry.Placeholder)}] {entry.Text}{(entry.IsFocused ? "|" : "")}", entry));
