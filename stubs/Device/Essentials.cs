@@ -21,10 +21,11 @@ internal static class Essentials
         Set(typeof(DeviceInfo), new PhoneDeviceInfo());
         Set(typeof(AppInfo), appInfo);
         Set(typeof(Geolocation), phone.Gps);
-        Set(typeof(Browser), new Opener(phone));
-        Set(typeof(Launcher), new Opener(phone));
-        Set(typeof(Microsoft.Maui.ApplicationModel.Map), new Opener(phone));
-        Set(typeof(PhoneDialer), new Opener(phone));
+        var opener = new Opener(phone);
+        Set(typeof(Browser), opener);
+        Set(typeof(Launcher), opener);
+        Set(typeof(Microsoft.Maui.ApplicationModel.Map), opener);
+        Set(typeof(PhoneDialer), opener);
         Set(typeof(Clipboard), new PhoneClipboard());
         Set(typeof(TextToSpeech), new Speech(phone));
         var versionTracking = typeof(VersionTracking).Assembly.GetType("Microsoft.Maui.ApplicationModel.VersionTrackingImplementation")!;

@@ -71,7 +71,6 @@ public abstract class PhoneTest
     {
         using var db = new SqliteConnection($"Data Source={Path.Combine(Environment.GetEnvironmentVariable("RENSAZA_BACKEND_DIR") ?? "/tmp/rensaza-backend", "backend.sqlite")}");
         db.Open();
-        db.CreateFunction("rowsum", (object?[] _) => Array.Empty<byte>());
         using var command = db.CreateCommand();
         command.CommandText = sql;
         for (var i = 0; i < parameters.Length; i++) command.Parameters.AddWithValue("@p" + i, parameters[i]);

@@ -6,6 +6,7 @@ namespace RensaZa.Utils.Converter;
 /// Runs the delegate given as the converter parameter on the bound value (a Func&lt;TIn, TOut&gt;),
 /// or on all bound values of a MultiBinding (a Func&lt;object[], TOut&gt;). A value the delegate
 /// cannot take (null, unset, another type) is converted or passed as the parameter type's default.
+/// The delegates only work one way, so nothing is written back to the source.
 /// </summary>
 public class CommandConverter : IValueConverter, IMultiValueConverter
 {
@@ -21,11 +22,9 @@ public class CommandConverter : IValueConverter, IMultiValueConverter
     public object? Convert(object?[] values, Type targetType, object? parameter, CultureInfo culture) =>
         parameter is Delegate command ? command.DynamicInvoke(new object?[] { values }) : null;
 
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Binding.DoNothing;
 
-    public object?[] ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+    public object?[]? ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture) => null;
 
     private static object? Coerce(object? value, Type type, CultureInfo culture)
     {

@@ -5,7 +5,8 @@ namespace RensaZa.Utils.Converter;
 
 /// <summary>
 /// True when the bound credential has the ticket type given as parameter (e.g. "ced"); Inverse
-/// flips that. Without a credential the result is false either way.
+/// flips that. Without a credential the result is false either way. A ticket type cannot be set
+/// through it.
 /// </summary>
 public class IsTanTypeConverter : IValueConverter
 {
@@ -14,6 +15,5 @@ public class IsTanTypeConverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
         value is Credential credential && (credential.TicketType == parameter as string) != Inverse;
 
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Binding.DoNothing;
 }

@@ -146,9 +146,7 @@ namespace RensaZa.Droid
                 }
             }
 
-            public void OnInstallReferrerServiceDisconnected()
-            {
-            }
+            public void OnInstallReferrerServiceDisconnected() => LogUtils.Log("Install referrer service disconnected");
         }
 
     }
