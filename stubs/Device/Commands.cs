@@ -169,7 +169,7 @@ public sealed partial class Handset
         return "Hier lässt sich nichts berühren";
     }
 
-    private const int ClickBehaviourDelay = 700;
+    private const int ClickBehaviourDelay = 1500;
 
     private string? Type(ScreenLine line, string text)
     {

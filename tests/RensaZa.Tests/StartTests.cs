@@ -8,6 +8,7 @@ public class StartTests(PhoneFixture fixture) : PhoneTest(fixture)
         Assert.Contains("StartPage", Phone.Screen());
         Assert.Contains("Willkommen bei RensaZa!", Phone.Screen());
 
+        if (Phone.Screen().Contains("btn_anruf.png")) Tap("btn_info.png");
         var contacts = Tap("btn_info.png");
         Assert.Contains("Mo-Do 08:30 - 12:00", contacts);
         Assert.Contains("btn_anruf.png", contacts);
