@@ -35,6 +35,7 @@ public sealed partial class Handset
     private readonly Dictionary<string, PermissionStatus> _permissions = new();
     private List<ScreenLine> _lines = new();
     private IServiceProvider _services = null!;
+    private bool _laidOut;
 
     private Handset(string dataDirectory)
     {
@@ -189,6 +190,7 @@ public sealed partial class Handset
     {
         var lines = new List<ScreenLine>();
         var page = CurrentPage;
+        _laidOut = false;
         foreach (var p in Window.Page!.Navigation.NavigationStack.Append(Window.Page).Append(page))
             if (p != null) SetPlatformEnabled(p);
 
@@ -242,7 +244,7 @@ public sealed partial class Handset
     {
         if (element is VisualElement { IsVisible: false })
             return;
-        if (element is View view && view.Width < 0)
+        if (element is View { Width: < 0 } && !_laidOut)
             LayOut();
 
         switch (element)
@@ -339,6 +341,7 @@ public sealed partial class Handset
     /// </summary>
     private void LayOut()
     {
+        _laidOut = true;
         IView page = CurrentPage;
         page.Measure(ScreenSize.Width, ScreenSize.Height);
         page.Arrange(new Rect(Point.Zero, ScreenSize));
