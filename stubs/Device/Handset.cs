@@ -10,7 +10,6 @@ using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Controls.Maps;
 using MR.Gestures;
 using Plugin.BLE;
-using Plugin.Firebase.CloudMessaging;
 using Syncfusion.Maui.Barcode;
 using Syncfusion.Maui.Buttons;
 using Syncfusion.Maui.Core;
@@ -18,7 +17,6 @@ using Syncfusion.Maui.Inputs;
 using Syncfusion.Maui.Popup;
 using Syncfusion.Maui.SignaturePad;
 using ZXing.Net.Maui.Controls;
-using GeolocatorPosition = GeolocatorPlugin.Abstractions.Position;
 using Popup = CommunityToolkit.Maui.Views.Popup;
 
 namespace RensaZa.Device;
@@ -195,11 +193,11 @@ public sealed partial class Handset
             if (p != null) SetPlatformEnabled(p);
 
         var popups = new List<SfPopup>();
-        Walk(page, lines, popups, 0);
+        Walk(page, lines, popups);
         foreach (var popup in Popup.Open)
         {
             lines.Add(new ScreenLine("┌─ Popup", popup));
-            Walk(popup, lines, popups, 1);
+            Walk(popup, lines, popups);
             lines.Add(new ScreenLine("└─", popup));
         }
         foreach (var popup in popups)
@@ -240,7 +238,7 @@ public sealed partial class Handset
 
     private static void SetPlatformEnabled(Page page) => IsPlatformEnabled.SetValue(page, true);
 
-    private void Walk(Element element, List<ScreenLine> lines, List<SfPopup> popups, int depth)
+    private void Walk(Element element, List<ScreenLine> lines, List<SfPopup> popups)
     {
         if (element is VisualElement { IsVisible: false })
             return;
@@ -276,7 +274,7 @@ public sealed partial class Handset
                 return;
             case SfTextInputLayout input:
                 if (!string.IsNullOrEmpty(input.Hint)) lines.Add(new ScreenLine(input.Hint + ":", input));
-                if (input.Content != null) Walk(input.Content, lines, popups, depth + 1);
+                if (input.Content != null) Walk(input.Content, lines, popups);
                 if (input.HasError && !string.IsNullOrEmpty(input.ErrorText)) lines.Add(new ScreenLine("  ⚠ " + input.ErrorText, input));
                 return;
             case Syncfusion.Maui.DataGrid.SfDataGrid grid:
@@ -321,7 +319,7 @@ public sealed partial class Handset
 
         var before = lines.Count;
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
-            Walk(child, lines, popups, depth + 1);
+            Walk(child, lines, popups);
         if (element is Views.GestureBorder && lines.Count == before)
             lines.Add(new ScreenLine($"[{element.StyleId ?? "Fläche"}]", element));
     }
