@@ -32,7 +32,7 @@ public partial class App
         // attempted only once, even if it fails or the user cancels.
         if (!File.Exists(FirstStartupFlagFilename))
         {
-            File.Create(FirstStartupFlagFilename);
+            File.Create(FirstStartupFlagFilename).Dispose();
             HandleFirstStartup();
         }
 

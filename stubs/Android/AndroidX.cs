@@ -80,6 +80,23 @@ namespace AndroidX.AppCompat.App
             Phone.Show($"Dialog: {Title}");
         }
 
+        /// <summary>Raised when the dialog is dismissed without a button (back key, touch outside).</summary>
+        public event EventHandler? CancelEvent;
+
+        /// <summary>The user dismisses the newest dialog with the back key; false when none is shown.</summary>
+        public static bool CancelNewest()
+        {
+            AlertDialog? dialog;
+            lock (Open)
+            {
+                dialog = Open.LastOrDefault();
+                if (dialog == null) return false;
+                Open.Remove(dialog);
+            }
+            dialog.CancelEvent?.Invoke(dialog, EventArgs.Empty);
+            return true;
+        }
+
         /// <summary>The user presses the button with this text; false when there is none.</summary>
         public bool Press(string text)
         {

@@ -59,6 +59,8 @@ namespace Android.Content
             return new Java.IO.File(path);
         }
 
+        public Java.IO.File FilesDir => new(Directory.CreateDirectory(Path.Combine(Phone.DataDirectory, "files")).FullName);
+
         public virtual void StartActivity(Intent intent) => Phone.StartActivity(intent);
         public ComponentName StartForegroundService(Intent intent) { Phone.StartService(this, intent); return new ComponentName(); }
         public ComponentName StartService(Intent intent) => StartForegroundService(intent);

@@ -20,7 +20,7 @@ namespace Java.IO
 
 namespace Java.Util
 {
-    public enum CalendarField { Year = 1, Month = 2, Date = 5, HourOfDay = 11, Minute = 12 }
+    public enum CalendarField { Year = 1, Month = 2, Date = 5, HourOfDay = 11, Minute = 12, Second = 13, Millisecond = 14 }
 
     public class TimeZone : Java.Lang.Object
     {
@@ -50,6 +50,8 @@ namespace Java.Util
             CalendarField.Date => _local.AddDays(value - _local.Day),
             CalendarField.HourOfDay => _local.AddHours(value - _local.Hour),
             CalendarField.Minute => _local.AddMinutes(value - _local.Minute),
+            CalendarField.Second => _local.AddSeconds(value - _local.Second),
+            CalendarField.Millisecond => _local.AddTicks((value - _local.Millisecond) * TimeSpan.TicksPerMillisecond - _local.Ticks % TimeSpan.TicksPerMillisecond),
             _ => throw new ArgumentOutOfRangeException(nameof(field))
         };
 

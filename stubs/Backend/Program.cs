@@ -1,4 +1,4 @@
-// Stand-in for the school's servers: the relay (ws on port 65432) and the HTTPS services (443)
+// Stand-in for the school's servers: the relay (wss on port 65432) and the HTTPS services (443)
 // for the host names the app uses, on one store in RENSAZA_BACKEND_DIR (default /tmp/rensaza-backend).
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -12,7 +12,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
-    kestrel.ListenLocalhost(int.Parse(Environment.GetEnvironmentVariable("RENSAZA_RELAY_PORT") ?? "65432"));
+    kestrel.ListenLocalhost(int.Parse(Environment.GetEnvironmentVariable("RENSAZA_RELAY_PORT") ?? "65432"), listen => listen.UseHttps(certificate));
     kestrel.ListenLocalhost(int.Parse(Environment.GetEnvironmentVariable("RENSAZA_HTTPS_PORT") ?? "443"), listen => listen.UseHttps(certificate));
 });
 var app = builder.Build();
@@ -24,12 +24,12 @@ app.Run();
 
 /// <summary>
 /// A certificate authority kept in the data folder (setup.sh makes the machine trust it) and a
-/// server certificate it signs for every host name the app calls over HTTPS.
+/// server certificate it signs for every host name the app calls over TLS.
 /// </summary>
 static class Certificates
 {
     private static readonly string[] Hosts =
-        ["portal.example", "www.portal.example", "app.portal.example", "app2.portal.example", "stage.portal.example", "votes.example", "feedback.example"];
+        ["relay.example", "relay2.example", "portal.example", "www.portal.example", "app.portal.example", "app2.portal.example", "stage.portal.example", "votes.example", "feedback.example"];
 
     public static X509Certificate2 ServerCertificate(string directory)
     {

@@ -56,6 +56,7 @@ public sealed partial class Handset
                 case "sign": return Sign(Line(rest));
                 case "swipe": return Swipe(Enum.Parse<Direction>(rest, ignoreCase: true));
                 case "back":
+                    if (Ui.Invoke(AndroidX.AppCompat.App.AlertDialog.CancelNewest)) return null;
                     if (!Ui.Invoke(() => ((IWindow)Window).BackButtonClicked())) Ui.Invoke(() => Background(true));
                     return null;
                 case "home":

@@ -82,7 +82,8 @@ public static class DbTools
     }
 
     /// <summary>
-    /// Stores the original commandText and the parameters temporarily and restores them later
+    /// Stores the original commandText and the parameters temporarily and restores them later,
+    /// except after a reader: it still uses the command, which may not change while it is open
     /// </summary>
     private static T PrepareCommandWithParams<T>(IDbCommand command, IReadOnlyList<object> parameters, Func<T> block)
     {
@@ -93,6 +94,7 @@ public static class DbTools
 
         ApplyParamsCommand(command, parameters);
         var result = block();
+        if (result is IDataReader) return result;
 
         command.CommandText = originalCommandText;
         command.Parameters.Clear();

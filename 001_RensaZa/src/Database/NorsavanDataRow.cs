@@ -151,6 +151,7 @@ public class NorsavanDataRow : BindableObject
 
     public override int GetHashCode()
     {
-        return Cells.GetHashCode();
+        // From the cells, as Equals compares them.
+        return Cells.Aggregate(0, (hash, cell) => HashCode.Combine(hash, cell));
     }
 }

@@ -57,7 +57,11 @@ public class NorsavanDataTable<T> : ObservableCollection<T>, INorsavanDataTable 
 
     public static implicit operator NorsavanDataTable<NorsavanDataRow> (NorsavanDataTable<T> v)
     {
-        return (NorsavanDataTable<NorsavanDataRow>)(object)v;
+        // Generic tables are invariant, so the columns and rows go into a table of the base row type.
+        var table = new NorsavanDataTable<NorsavanDataRow>(v.DisplayColumn);
+        foreach (var column in v.Columns) table.Columns.AddOrOverwrite(column.Key, column.Value);
+        foreach (var row in v) table.Add(row);
+        return table;
     }
 
     public NorsavanDataColumn AddColumn(string name)
@@ -98,7 +102,8 @@ public class NorsavanDataTable<T> : ObservableCollection<T>, INorsavanDataTable 
 
     public NorsavanDataRow GetRow(long id)
     {
-        return this.FirstOrDefault(item => item._id == id);
+        // A row without an id yet (DBNull) matches no id.
+        return this.FirstOrDefault(item => item["_id"] as long? == id);
     }
 
     public NorsavanDataRow GetRow(string displayColumn)
@@ -110,7 +115,7 @@ public class NorsavanDataTable<T> : ObservableCollection<T>, INorsavanDataTable 
     {
         StringBuilder stb = new("namespace SecondLIFE");
         stb.AppendLine("{");
-        stb.AppendLine("public class XXDataRow : NORSAVANDataRow");
+        stb.AppendLine("public class XXDataRow : NorsavanDataRow");
         stb.AppendLine("{");
 
         foreach (KeyValuePair<string, NorsavanDataColumn> item in Columns)

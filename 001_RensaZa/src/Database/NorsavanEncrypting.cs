@@ -72,21 +72,23 @@ public abstract class NorsavanEncrypting
             using var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read);
 
             Stream stream = cryptoStream;
+            // The plain bytes go to their own buffer, so a retry still has the cipher text.
+            var plainBytes = new byte[cipherTextBytes.Length];
             if (useDeflateStream)
             {
                 stream = new DeflateStream(cryptoStream, CompressionMode.Decompress);
                 
                 var b = new byte[4];
-                stream.Read(b, 0, 4);
-                cipherTextBytes = new byte[BitConverter.ToInt32(b, 0)];
+                stream.ReadExactly(b, 0, 4);
+                plainBytes = new byte[BitConverter.ToInt32(b, 0)];
             }
 
-            stream.Read(cipherTextBytes, 0, cipherTextBytes.Length);
+            stream.ReadExactly(plainBytes, 0, plainBytes.Length);
             cryptoStream.Dispose();
             stream.Dispose();
             memoryStream.Dispose();
 
-            return cipherTextBytes;
+            return plainBytes;
         }
         catch (Exception e)
         {

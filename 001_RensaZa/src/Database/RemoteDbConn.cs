@@ -20,8 +20,8 @@ public static class RemoteDbConn
     private static CtPreferences CtPreferences => CtPreferences.Instance;
 
     private static string EndpointUrl => CtPreferences.UseAlternativeEndpoint
-        ? @"ws://relay2.example:65432"
-        : @"ws://relay.example:65432";
+        ? @"wss://relay2.example:65432"
+        : @"wss://relay.example:65432";
 
     public static bool IsConnected => _wsClient is { IsConnected: true };
 
@@ -36,17 +36,22 @@ public static class RemoteDbConn
 
     public static void Connect()
     {
-        if (IsConnected) return;
-        if (_wsClient != null) Disconnect();
+        lock (WsClientLock)
+        {
+            if (IsConnected) return;
+            if (_wsClient != null) Disconnect();
 
-        try
-        {
-            _wsClient = new WebSocket(EndpointUrl);
-            _wsClient.OnMessage += wsClient_OnMessage;
-            _wsClient.Connect();
-        }
-        finally
-        {
+            try
+            {
+                _wsClient = new WebSocket(EndpointUrl);
+                _wsClient.OnMessage += wsClient_OnMessage;
+                _wsClient.Connect();
+            }
+            catch (Exception e)
+            {
+                throw new Exception("Unable to establish a connection to the relay server.", e);
+            }
+
             if (!IsConnected)
                 throw new Exception("Unable to establish a connection to the relay server.");
         }
@@ -54,13 +59,16 @@ public static class RemoteDbConn
 
     public static void Disconnect()
     {
-        if (_wsClient != null)
+        lock (WsClientLock)
         {
-            _wsClient.OnMessage -= wsClient_OnMessage;
-            _wsClient.Close();
-        }
+            if (_wsClient != null)
+            {
+                _wsClient.OnMessage -= wsClient_OnMessage;
+                _wsClient.Close();
+            }
 
-        _wsClient = null;
+            _wsClient = null;
+        }
     }
 
     private static void wsClient_OnMessage(object? sender, MessageEventArgs e)
@@ -148,12 +156,15 @@ public static class RemoteDbConn
         while (true)
         {
             dto ??= GetDto(sql);
-            var waitHandle = new AutoResetEvent(false);
+            using var waitHandle = new AutoResetEvent(false);
             WaitingForAutoResetEvent[dto.Response_ID] = waitHandle;
             MemoryStream ms = dto.ToMS;
 
-            if (!IsConnected) Connect();
-            _wsClient!.Send(ms);
+            lock (WsClientLock)
+            {
+                if (!IsConnected) Connect();
+                _wsClient!.Send(ms);
+            }
             waitHandle.WaitOne(timeOut / 2);
 
             if (ResponseDto.ContainsKey(dto.Response_ID))
@@ -167,12 +178,12 @@ public static class RemoteDbConn
                 return result.DT;
             }
 
+            // No answer in time: a late one is no longer awaited, and the socket is closed.
+            WaitingForAutoResetEvent.TryRemove(dto.Response_ID, out _);
+            ResponseDto.TryRemove(dto.Response_ID, out _);
             if (counter >= 1) break;
 
-            lock (WsClientLock)
-            {
-                _wsClient = null;
-            }
+            Disconnect();
 
             counter++;
         }
@@ -184,6 +195,6 @@ public static class RemoteDbConn
     public static object? ExecuteScalar(string sql, int timeOut = 60000)
     {
         var dataTable = ExecuteQuery(sql, timeOut);
-        return dataTable.Rows[0][0];
+        return dataTable.Rows.Count > 0 ? dataTable.Rows[0][0] : null;
     }
 }

@@ -154,8 +154,11 @@ public class SyncClass : BindableObject
         }
         finally {
             // Runs even after an exception, otherwise every later Sync call would only set the
-            // resync flag.
-            IsSyncing = false;
+            // resync flag. A request that came after the loop's last check starts the next run.
+            lock (IsSyncingProperty) {
+                IsSyncing = false;
+                if (_resyncRequested) Sync(SilentSync);
+            }
         }
     }
 

@@ -89,7 +89,11 @@ public class WebSocketConnectorDTO
     public MemoryStream ToMS {
         get {
             // A disposed stream reports CanRead false and is rebuilt. ToArray ignores the stream
-            // position.
+            // position. A received payload is parsed first, so a rebuild keeps command and table.
+            if (myBR is not null) {
+                ReadCommandStringAndDataTable();
+            }
+
             if (myMS == null || myMS.CanRead == false) {
                 myMS = new MemoryStream();
                 var BW = new BinaryWriter(myMS);

@@ -236,21 +236,27 @@ public class Customisation : IEquatable<Customisation>
             return true;
         }
 
+        // The maps and training grounds compare by content; the cover is an image source and
+        // compares by reference.
         return Headline == other.Headline &&
-               Address.Equals(other.Address) &&
+               SameEntries(Address, other.Address) &&
                BusinessHours == other.BusinessHours &&
-               Email.Equals(other.Email) &&
-               Homepage.Equals(other.Homepage) &&
-               TrainingGrounds.Equals(other.TrainingGrounds) &&
-               PhoneNumber.Equals(other.PhoneNumber) &&
-               Facebook.Equals(other.Facebook) &&
-               Instagram.Equals(other.Instagram) &&
-               MessageNumber.Equals(other.MessageNumber) &&
+               SameEntries(Email, other.Email) &&
+               SameEntries(Homepage, other.Homepage) &&
+               TrainingGrounds.Select(g => (g.Id, g.DisplayName, g.Address, g.Accessible))
+                              .SequenceEqual(other.TrainingGrounds.Select(g => (g.Id, g.DisplayName, g.Address, g.Accessible))) &&
+               SameEntries(PhoneNumber, other.PhoneNumber) &&
+               SameEntries(Facebook, other.Facebook) &&
+               SameEntries(Instagram, other.Instagram) &&
+               SameEntries(MessageNumber, other.MessageNumber) &&
                Equals(Cover, other.Cover) &&
                QrIdEnabled == other.QrIdEnabled &&
                FeedbackEnabled == other.FeedbackEnabled &&
                DrivingRecordsEnabled == other.DrivingRecordsEnabled;
     }
+
+    private static bool SameEntries(IReadOnlyDictionary<string, string> a, IReadOnlyDictionary<string, string> b) =>
+        a.Count == b.Count && a.All(entry => b.TryGetValue(entry.Key, out var value) && value == entry.Value);
 
     private static Dictionary<string, string> SplitToDictionary(string value)
     {
@@ -284,8 +290,7 @@ public class Customisation : IEquatable<Customisation>
             if (i1 > 0 && i2 > 0)
             {
                 string s2 = e.Substring(i1 + 1, i2 - i1 - 1).Trim();
-                // The character just before '(' is dropped along with it.
-                string s1 = e.Substring(0, i1 - 1).Trim();
+                string s1 = e.Substring(0, i1).Trim();
 
                 if (!String.IsNullOrWhiteSpace(s1))
                 {
@@ -322,16 +327,16 @@ public class Customisation : IEquatable<Customisation>
     {
         unchecked
         {
-            var hashCode = _address.GetHashCode();
-            hashCode = (hashCode * 397) ^ _email.GetHashCode();
-            hashCode = (hashCode * 397) ^ _homepage.GetHashCode();
-            hashCode = (hashCode * 397) ^ _phoneNumber.GetHashCode();
-            hashCode = (hashCode * 397) ^ _facebook.GetHashCode();
-            hashCode = (hashCode * 397) ^ _instagram.GetHashCode();
-            hashCode = (hashCode * 397) ^ _messageNumber.GetHashCode();
+            var hashCode = _address.Count;
+            hashCode = (hashCode * 397) ^ _email.Count;
+            hashCode = (hashCode * 397) ^ _homepage.Count;
+            hashCode = (hashCode * 397) ^ _phoneNumber.Count;
+            hashCode = (hashCode * 397) ^ _facebook.Count;
+            hashCode = (hashCode * 397) ^ _instagram.Count;
+            hashCode = (hashCode * 397) ^ _messageNumber.Count;
             hashCode = (hashCode * 397) ^ Headline.GetHashCode();
             hashCode = (hashCode * 397) ^ (BusinessHours is not null ? BusinessHours.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ TrainingGrounds.GetHashCode();
+            hashCode = (hashCode * 397) ^ TrainingGrounds.Count();
             hashCode = (hashCode * 397) ^ (Cover is not null ? Cover.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ QrIdEnabled.GetHashCode();
             hashCode = (hashCode * 397) ^ FeedbackEnabled.GetHashCode();

@@ -161,7 +161,8 @@ public class DrivingRecord : BindableObject
             Weather = Weather,
             SignatureCompanion = SignatureCompanion,
             SignatureCandidate = SignatureCandidate,
-            Distance = Distance.Copy()
+            Distance = Distance.Copy(),
+            ThousandGroup = ThousandGroup
         };
     }
 

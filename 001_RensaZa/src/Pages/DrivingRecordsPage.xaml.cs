@@ -163,8 +163,8 @@ namespace RensaZa.Pages
 
         private void RefreshDataAsync()
         {
-            // Reads the database off the UI thread.
-            Task.Run(() => RefreshData());
+            // Queued on the UI thread: it sets bound properties, and refreshes run in the order asked.
+            Dispatcher.Dispatch(() => RefreshData());
         }
 
         /// <summary>
@@ -197,9 +197,9 @@ namespace RensaZa.Pages
                 groups[i] = new ThousandGroup(i + 1, 0, 0);
             }
 
-            // Only the three fixed stages are kept; groups with a higher Id are dropped. A null Id
-            // fails the comparison and is skipped, so the Id must be 1 or more to index the array.
-            foreach (var group in thousandGroups.Where(group => group.Id <= groups.Length))
+            // Only the three fixed stages are kept; groups with a higher Id, an Id below 1 or a
+            // null Id are skipped, so the Id is 1 or more to index the array.
+            foreach (var group in thousandGroups.Where(group => group.Id > 0 && group.Id <= groups.Length))
             {
                 groups[group.Id!.Value - 1] = group;
             }

@@ -132,7 +132,7 @@ public partial class FeedbackPopup : Popup
                 Rating = RatingValue,
                 Note = Comment
             };
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var content = new StringContent(JsonConvert.SerializeObject(rating), System.Text.Encoding.UTF8, "application/json");
             var httpResponse = await httpClient.PostAsync(@"https://feedback.example/lifephpservices/prod/ctofb_insert_bewertung.php", content);
             if (httpResponse.IsSuccessStatusCode)

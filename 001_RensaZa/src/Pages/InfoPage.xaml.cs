@@ -50,10 +50,10 @@ public partial class InfoPage : PageBase
     public InfoPage()
     {
         InitializeComponent();
-        // Runs on the thread pool so page construction doesn't wait for the permission checks.
-        // Each Permission* property stays at its default false until its own check finishes, so
-        // its label reads "nicht erteilt" until then.
-        Task.Run(ConcurrentInitialization);
+        // Queued on the UI thread, where the bound properties are set, so page construction
+        // doesn't wait for the permission checks. Each Permission* property stays at its default
+        // false until its own check finishes, so its label reads "nicht erteilt" until then.
+        Dispatcher.Dispatch(ConcurrentInitialization);
     }
 
     /// <summary>

@@ -21,7 +21,6 @@ public partial class MessagesPage : PageBase
 		CurrentUrl = RensaZaEndpoints.HomepageWithLogin(credential);
         InitializeComponent();
         IsBusy = true;
-        NotificationManager.MessageReceived += NotificationManagerMessageReceived;
     }
 
     private void NotificationManagerMessageReceived(object source, Plugin.Firebase.CloudMessaging.EventArgs.FCMNotificationReceivedEventArgs fcmNotificationReceivedEventArgs)
@@ -35,8 +34,16 @@ public partial class MessagesPage : PageBase
     protected override void OnAppearing()
     {
         ((App)Application.Current).CurrentOrientation = Utils.ScreenOrientation.All;
+        // Only the page on screen reloads on a push; a closed page is let go.
+        NotificationManager.MessageReceived += NotificationManagerMessageReceived;
         
         base.OnAppearing();
+    }
+
+    protected override void OnDisappearing()
+    {
+        NotificationManager.MessageReceived -= NotificationManagerMessageReceived;
+        base.OnDisappearing();
     }
 
 

@@ -55,10 +55,13 @@ public partial class StartPage
                 Task.Run(async () =>
                 {
                     // Detections keep arriving while a result is being checked, and the flag skips
-                    // them until the check finishes.
-                    if (isProcessing) return;
+                    // them until the check finishes. Checked and set as one step.
+                    lock (page)
+                    {
+                        if (isProcessing) return;
 
-                    isProcessing = true; // Setze Flag auf true
+                        isProcessing = true; // Setze Flag auf true
+                    }
                     // Only the first result of a detection is read. A true result leaves the flag
                     // set, so this page ignores every later detection, while false clears it to
                     // accept the next code.

@@ -100,9 +100,11 @@ namespace RensaZa.Pages
 
             SetValue(PageBase.ApplyWindowInsetsProperty, false);
 
+            // Busy while the page or the sign-in is busy.
             SetBinding(IsBusyProperty, new MultiBinding
             {
-                Converter = boolAndConverter,
+                Converter = commandConverter,
+                ConverterParameter = (Func<object[], bool>)(values => values.Any(value => value is true)),
                 Bindings =
                 {
                     new Binding("AuthenticationManager.IsBusy", BindingMode.OneWay),

@@ -331,11 +331,9 @@ namespace RensaZa.Pages
                     case PermissionStatus.Unknown:
                     case PermissionStatus.Denied:
                     case PermissionStatus.Limited:
-                        MainThread.BeginInvokeOnMainThread(() =>
-                        {
-                            _ = Microsoft.Maui.ApplicationModel.Permissions
-                                .RequestAsync<Permissions.LocationWhenInUse>();
-                        });
+                        if (await Dispatcher.DispatchAsync(() => Microsoft.Maui.ApplicationModel.Permissions
+                                .RequestAsync<Permissions.LocationWhenInUse>()) != PermissionStatus.Granted)
+                            return false;
                         continue;
                     case PermissionStatus.Disabled:
                     case PermissionStatus.Restricted:

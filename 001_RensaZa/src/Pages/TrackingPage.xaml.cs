@@ -56,7 +56,13 @@ public partial class TrackingPage : PageBase {
 		}
 		InitializeComponent();
 		CurrentRecord.PropertyChanged += CurrentRecordPropertyChanged;
-		TrackRecorder.PropertyChanged += TrackRecorderOnPropertyChanged;
+		// The shared recorder holds the page only while it is on screen; on return the recording
+		// state is read again.
+		Appearing += (_, _) => {
+			TrackRecorder.PropertyChanged += TrackRecorderOnPropertyChanged;
+			TrackRecorderOnPropertyChanged(TrackRecorder, new PropertyChangedEventArgs(nameof(TrackRecorder.IsRecording)));
+		};
+		Disappearing += (_, _) => TrackRecorder.PropertyChanged -= TrackRecorderOnPropertyChanged;
 		Task.Run(ConcurrentInitialization);
 	}
 

@@ -13,6 +13,9 @@ public static class AppConstant
 		// Java Calendar months start at 0, so month 3 is stored as 2.
 		c.Set(CalendarField.Month, month - 1);
 		c.Set(CalendarField.Year, year);
+		// The instance starts at the current time, so its seconds are cleared as well.
+		c.Set(CalendarField.Second, 0);
+		c.Set(CalendarField.Millisecond, 0);
 
 		return c.TimeInMillis;
 	}

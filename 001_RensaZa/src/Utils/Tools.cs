@@ -106,7 +106,7 @@ namespace RensaZa.Utils
 
             /// <summary>
             /// Starts from whatever the shared source currently points at, so the group continues
-            /// where the previous one stopped.
+            /// where the previous one stopped: that element is the group's first.
             /// </summary>
             public GroupEnumerator(int size, IEnumerator<T> src)
             {
@@ -117,8 +117,8 @@ namespace RensaZa.Utils
 
             public bool MoveNext()
             {
-                if (_index++ > _size) return false;
-                if (!_src.MoveNext()) return false;
+                if (_index++ >= _size) return false;
+                if (_index > 1 && !_src.MoveNext()) return false;
                 _current = _src.Current;
                 return true;
             }
@@ -201,8 +201,8 @@ namespace RensaZa.Utils
         public static string SQLDateTime(this DateTime dt)
         {
             // Seconds precision with no offset or Kind, so fractions of a second and the time zone
-            // are lost.
-            return "'" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+            // are lost. The invariant culture keeps the Gregorian year and the ':' separator.
+            return "'" + dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
         }
 
         public static bool IsNumber(this object value)

@@ -15,6 +15,7 @@ public class BindingView: View
 			if (oldValue is View oldView)
 			{
 				oldView.RemoveBinding(IsVisibleProperty);
+				oldView.RemoveBinding(MarginProperty);
 				oldView.RemoveBinding(HorizontalOptionsProperty);
 				oldView.RemoveBinding(VerticalOptionsProperty);
 				layout.Children!.Remove(oldView);
@@ -22,10 +23,11 @@ public class BindingView: View
 
 			if (newValue is View newView)
 			{
-				newView.SetBinding(IsVisibleProperty, nameof(View.IsVisible));
-				newView.SetBinding(MarginProperty, nameof(View.Margin));
-				newView.SetBinding(View.HorizontalOptionsProperty, nameof(View.HorizontalOptions));
-				newView.SetBinding(View.VerticalOptionsProperty, nameof(View.VerticalOptions));
+				// The view mirrors the placeholder, not its binding context.
+				newView.SetBinding(IsVisibleProperty, new Binding(nameof(View.IsVisible), source: container));
+				newView.SetBinding(MarginProperty, new Binding(nameof(View.Margin), source: container));
+				newView.SetBinding(View.HorizontalOptionsProperty, new Binding(nameof(View.HorizontalOptions), source: container));
+				newView.SetBinding(View.VerticalOptionsProperty, new Binding(nameof(View.VerticalOptions), source: container));
 				AbsoluteLayout.SetLayoutBounds(newView, AbsoluteLayout.GetLayoutBounds(container));
 				AbsoluteLayout.SetLayoutFlags(newView, AbsoluteLayout.GetLayoutFlags(container));
 				

@@ -20,14 +20,15 @@ public class LazyImage : Image
 			// Cancels the comparison still running from an earlier change, so only the latest
 			// LazySource may replace Source.
 			page._sourceUpdateToken?.Cancel(true);
+			// The token times out after ImageSourceStreamTimeout, so a stream resolver that never
+			// returns cannot keep the comparison alive. It is made here, before the next change
+			// can cancel it.
+			page._sourceUpdateToken = new CancellationTokenSource(ImageSourceStreamTimeout);
+			var token = page._sourceUpdateToken.Token;
 
 #pragma warning disable CS4014 // noawait is used intentionally here; don't wait for the result of the updating the ImageSource; newVal doesn't change
 			Task.Run(async () =>
 			{
-				// The token times out after ImageSourceStreamTimeout, so a stream resolver that
-				// never returns cannot keep the comparison alive.
-				page._sourceUpdateToken = new CancellationTokenSource(ImageSourceStreamTimeout);
-				var token = page._sourceUpdateToken.Token;
 				if (!await AreImageSourcesEqual(page.Source, value, token))
 				{
 					// This runs on a thread-pool thread, so Source is cleared and rebound one-time
@@ -62,13 +63,14 @@ public class LazyImage : Image
 		// content is not read.
 		if (src is StreamImageSource stream)
 		{
-			var srcStream = await stream.Stream(token);
-			var otherStream = await ((StreamImageSource)other).Stream(token);
+			using var srcStream = await stream.Stream(token);
+			using var otherStream = await ((StreamImageSource)other).Stream(token);
 
 			return CompareStreams(srcStream, otherStream);
 		}
 
-		throw new ArgumentException("Unsupported ImageSource Type");
+		// Other kinds cannot be compared, so they count as different and the new one is shown.
+		return false;
 	}
 
 	private static bool CompareStreams(Stream s1, Stream s2)

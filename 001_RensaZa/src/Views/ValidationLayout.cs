@@ -187,11 +187,11 @@ namespace RensaZa.Views
             switch (ValidationStrategy)
             {
                 case ValidationStrategy.OnFocusLost:
+                case ValidationStrategy.OnFocusLostAutoClear:
                     Validate(sender);
                     break;
-                // The AutoClear strategies only clear errors here and in OnValidationValueChanged.
-                // Errors appear only through ValidationHandle or a HideErrorText change.
-                case ValidationStrategy.OnFocusLostAutoClear:
+                // ManualAutoClear only clears errors here and in OnValidationValueChanged. Its
+                // errors appear only through ValidationHandle or a HideErrorText change.
                 case ValidationStrategy.ManualAutoClear:
                     HasError = false;
                     break;

@@ -129,10 +129,11 @@ public class AuthenticationManager : BindableObject
 					return Db;
 				}
 
+				SqliteConnection connection = null;
 				try
 				{
 					var dbFile = DbTools.DbFile(RequireCurrent.Ticket);
-					var connection = new SqliteConnection(new SqliteConnectionStringBuilder() { DataSource = dbFile, Mode = SqliteOpenMode.ReadWriteCreate }.ToString());
+					connection = new SqliteConnection(new SqliteConnectionStringBuilder() { DataSource = dbFile, Mode = SqliteOpenMode.ReadWriteCreate }.ToString());
 					connection.Open();
 
 					using (var command = connection.CreateCommand())
@@ -145,6 +146,7 @@ public class AuthenticationManager : BindableObject
 				}
 				catch (Exception ex)
 				{
+					connection?.Dispose();
 					LogUtils.Log("Error while establishing database connection: " + ex?.ToString());
 					throw new Exception("Error while establishing database connection", ex);
 				}
@@ -199,6 +201,7 @@ public class AuthenticationManager : BindableObject
 			LogUtils.Log(ex.ToString());
 
 			await LogOff();
+			return false;
 		}
 		finally
 		{

@@ -100,7 +100,8 @@ public class ClickBehaviour : Behavior
     /// </summary>
     private readonly WeakReference<IGestureAwareControl> _control = new(null);
     /// <summary>
-    /// Built with only a callback, the timer stays idle until UpdateIsDown arms it.
+    /// Built with only a callback, the timer stays idle until UpdateIsDown arms it. It fires on a
+    /// thread-pool thread and hands the long press to the UI thread.
     /// </summary>
     private readonly Timer _longPressTimer;
     private readonly object _isDownLock = new();
@@ -109,7 +110,7 @@ public class ClickBehaviour : Behavior
 
     public ClickBehaviour()
     {
-        _longPressTimer = new Timer(OnLongPressing);
+        _longPressTimer = new Timer(state => Dispatcher.Dispatch(() => OnLongPressing(state)));
     }
 
     #endregion
@@ -120,9 +121,9 @@ public class ClickBehaviour : Behavior
     public event EventHandler<LongPressEventArgs>? LongPressing;
 
     /// <summary>
-    /// The timer calls this on a thread-pool thread, so it takes the same lock as the gesture
-    /// handlers. If nobody subscribes to LongPressing, the press stays down and the later Up can
-    /// still raise Clicked.
+    /// The timer has this run on the UI thread, where the scale animation and the handlers belong;
+    /// it takes the same lock as the gesture handlers. If nobody subscribes to LongPressing, the
+    /// press stays down and the later Up can still raise Clicked.
     /// </summary>
     private void OnLongPressing(object? state)
     {

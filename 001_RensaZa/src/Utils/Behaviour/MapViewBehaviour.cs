@@ -167,11 +167,12 @@ public class MapViewBehaviour : Behavior<CustomMap>
     private void LocationUpdateSubscriptionChanged()
     {
         // A missing PageLifecycle counts as running. Updates are received only while running,
-        // attached and in Follow mode.
+        // attached and in Follow mode, by one subscription however often this is evaluated.
         if ((PageLifecycle?.IsRunning ?? true) &&
             _map.TryGetTarget(out var map) &&
             ViewMode == ViewMode.Follow)
         {
+            LocationService.OnFilteredLocationUpdate -= FilteredLocationUpdate;
             LocationService.OnFilteredLocationUpdate += FilteredLocationUpdate;
         }
         else

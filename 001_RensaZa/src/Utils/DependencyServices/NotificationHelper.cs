@@ -43,12 +43,13 @@ internal class NotificationHelper : INotificationHelper
                 }
             }
             // From Android 12 a PendingIntent must declare mutability; OneShot lets the tap fire
-            // only once.
+            // only once. The request code is the id this notification gets below, so each one
+            // keeps its own intent and extras.
             var pendingFlags = Build.VERSION.SdkInt >= BuildVersionCodes.S ?
                 PendingIntentFlags.OneShot | PendingIntentFlags.Immutable :
                 PendingIntentFlags.OneShot;
 
-            var pendingIntent = PendingIntent.GetActivity(_mContext, 0, notifyIntent, pendingFlags);
+            var pendingIntent = PendingIntent.GetActivity(_mContext, _notificationId, notifyIntent, pendingFlags);
 
             var builder = new NotificationCompat.Builder(_mContext, NotificationChannelId);
             builder.SetContentTitle(title)

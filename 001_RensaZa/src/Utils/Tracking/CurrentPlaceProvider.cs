@@ -49,13 +49,21 @@ public class CurrentPlaceProvider : BindableObject
     /// </summary>
     private bool ShouldListen => _isRunning && (_pageLifecycle?.IsRunning ?? true);
 
-    public void Start()
+    public async void Start()
     {
         _isRunning = true;
-        // Fills the place from the last known fix before any live update arrives.
-        var loc = Geolocation.GetLastKnownLocationAsync().Result;
-        OnLocationUpdate(null, loc);
         UpdateLocationListener();
+        // Fills the place from the last known fix, without waiting for a live update. Without one
+        // (e.g. no permission), the live updates fill it.
+        try
+        {
+            var loc = await Geolocation.GetLastKnownLocationAsync();
+            OnLocationUpdate(null, loc);
+        }
+        catch (Exception)
+        {
+            // ignored
+        }
     }
 
     private void UpdateLocationListener()
@@ -84,8 +92,8 @@ public class CurrentPlaceProvider : BindableObject
             try
             {
                 var place = await RensaZaApi.FetchNearestPlace(e.ToGeoPoint(), CurrentPlace);
-                // CurrentPlace is bindable, so it is set through the dispatcher.
-                await Dispatcher.DispatchAsync(() => CurrentPlace = place);
+                // CurrentPlace is bindable, so it is set through the dispatcher; not after Stop.
+                await Dispatcher.DispatchAsync(() => { if (_isRunning) CurrentPlace = place; });
             }
             catch (Exception)
             {

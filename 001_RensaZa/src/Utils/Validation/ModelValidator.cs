@@ -13,22 +13,22 @@ public static class ModelValidator
     public static readonly BindableProperty ValidationSourceProperty =
         BindableProperty.Create(
             "ValidationProperty",
-            typeof(Type),
+            typeof(string),
             typeof(Type));
         
-    private static void SetValidationSource(BindableObject bindable, Binding property)
+    private static void SetValidationSource(BindableObject bindable, string property)
     {
         bindable.SetValue(ValidationSourceProperty, property);
     }
     
-    public static Type GetValidationSource(BindableObject bindable)
+    public static string GetValidationSource(BindableObject bindable)
     {
-        return (Type)bindable.GetValue(ValidationSourceProperty);
+        return (string)bindable.GetValue(ValidationSourceProperty);
     }
     
     /// <summary>
-    /// Returns null, not an empty sequence, when every rule passes. Otherwise it returns a lazy
-    /// sequence of (control, messages) pairs.
+    /// Returns null, not an empty sequence, when every rule passes. Otherwise it returns the
+    /// (control, messages) pairs, each also reported to onError.
     /// </summary>
     public static IEnumerable<(Element, string[])> Validate<T>(
         Layout<View> layout,
@@ -55,17 +55,19 @@ public static class ModelValidator
                 StringComparer.CurrentCultureIgnoreCase);
 
         // Visits the layout depth first, each parent before its children, and descends only into
-        // Layout children.
-        return Flatten<Element>(layout, c => c is Microsoft.Maui.Controls.Layout l ? l.Children as IEnumerable<Element> : null)
+        // Layout children, of either layout kind.
+        return Flatten<Element>(layout, c => c is Microsoft.Maui.Controls.Layout l ? l.Children.OfType<Element>() : (c as Layout<View>)?.Children)
             .Select(view =>
             {
                 var source = view.GetValue(ValidationSourceProperty) as string;
                 // A control with no matching member yields a null pair, which the filter drops.
                 if (source == null || !members.ContainsKey(source)) return ((Element)null, (string[])null);
                 var message = members[source];
+                onError?.Invoke(view, message);
                 return (view, message);
             })
-            .Where(t => t.Item1 != null || t.Item2 != null);
+            .Where(t => t.Item1 != null || t.Item2 != null)
+            .ToList();
     }
     
     private static IEnumerable<T> Flatten<T>(this T src, Func<T, IEnumerable<T>> selector)

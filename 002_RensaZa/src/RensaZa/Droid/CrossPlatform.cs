@@ -51,13 +51,14 @@ namespace RensaZa.Droid
         {
             Context context = Android.App.Application.Context;
             // App-specific external storage needs no storage permission and is deleted on
-            // uninstall; the call returns null when that storage is unavailable.
-            var path = context.GetExternalFilesDir(null).AbsolutePath;
+            // uninstall; the call returns null when that storage is unavailable, and then the
+            // internal files folder is used.
+            var path = (context.GetExternalFilesDir(null) ?? context.FilesDir)!.AbsolutePath;
             return path;
         }
         /// <summary>
-        /// The task completes only through one of the three buttons, so a dialog dismissed any
-        /// other way leaves it pending.
+        /// The task completes with the pressed button's text; a dialog dismissed with the back key
+        /// or a touch outside it counts as cancel.
         /// </summary>
         public Task<string> ShowAlert3(string title, string message, string firstButton, string secondButton, string cancel)
         {
@@ -81,6 +82,7 @@ namespace RensaZa.Droid
                 });
 
             var alert = Dialog.Create();
+            alert.CancelEvent += (_, _) => taskCompletionSource.TrySetResult(cancel);
             alert.Show();
 
             
