@@ -1,5 +1,8 @@
+using System.Reflection;
 using RensaZa.Database.DataService;
 using RensaZa.Model;
+using RensaZa.Pages;
+using RensaZa.Utils;
 using RensaZa.Utils.Api;
 
 namespace RensaZa.Tests;
@@ -35,8 +38,10 @@ public class ContactsAndWebTests(PhoneFixture fixture) : PhoneTest(fixture)
     {
         SignIn();
         Assert.True(Phone.WaitUntil(() => CustomisationDataService.GetCustomisationDataRow() != null), "personalisation not synced");
-        var school = new Customisation(new LicenceDetails { Lizenztext = "Fahrschule Muster" },
+        Customisation School() => new(new LicenceDetails { Lizenztext = "Fahrschule Muster" },
             CustomisationDataService.GetCustomisationDataRow(), CustomisationDataService.GetTrainingGroundsDataRows());
+        var school = School();
+        Assert.Equal(school, School());
         // Behind the licence: every sync puts the default back while no licence file exists.
         void Touch(string button)
         {
@@ -98,6 +103,8 @@ public class ContactsAndWebTests(PhoneFixture fixture) : PhoneTest(fixture)
 
         Tap("[Link] Zum Portal");
         Shows("StartPage");
+        var received = typeof(NotificationManager).GetField(nameof(NotificationManager.MessageReceived), BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.DoesNotContain((received.GetValue(NotificationManager.Inst) as Delegate)?.GetInvocationList() ?? [], handler => handler.Target is MessagesPage);
         SignIn();
     }
 

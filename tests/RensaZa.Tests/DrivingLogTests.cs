@@ -29,8 +29,15 @@ public class DrivingLogTests(PhoneFixture fixture) : PhoneTest(fixture)
         Saved(Drive("Lend - Puntigam", 5000, 5042));
         Saved(Drive("Puntigam - Lend", 5042, 5080));
 
-        Open(() => new DrivingRecordsPage());
+        var setOffUi = false;
+        Open(() =>
+        {
+            var page = new DrivingRecordsPage();
+            page.PropertyChanged += (_, e) => setOffUi |= e.PropertyName == nameof(page.Records) && !Phone.Ui.IsCurrent;
+            return page;
+        });
         Shows("Lend - Puntigam");
+        Assert.False(setOffUi, "the list was set off the UI thread");
         var screen = Phone.Screen();
         Assert.Contains("Puntigam - Lend", screen);
         Assert.Contains($"G-777XY", screen);
@@ -39,6 +46,50 @@ public class DrivingLogTests(PhoneFixture fixture) : PhoneTest(fixture)
         Assert.Contains("Teil 2  0  km  0  Fahrten", screen);
         Assert.Contains("Teil 3", screen);
         Assert.Matches(@"Gesamt  [\d.]+  km  \d+  Fahrten", screen);
+    }
+
+    [Fact]
+    public void A_stage_numbered_0_hides_the_statistic_and_the_list_still_shows()
+    {
+        SignIn();
+        var drive = Drive("Stufe null", 700, 710);
+        Saved(drive);
+        var stage = Local.Rows($"select TausenderGruppe from ctFahrtenprotokoll where _id = {drive.Id}").Single()["TausenderGruppe"];
+        Local.Rows($"update ctFahrtenprotokoll set TausenderGruppe = 0 where _id = {drive.Id}");
+        try
+        {
+            Open(() => new DrivingRecordsPage());
+            Shows("Stufe null");
+            Assert.DoesNotContain("Teil 1", Phone.Screen());
+            // The next page starts from the stages the first one cached.
+            Assert.True(Phone.WaitUntil(() => DrivingRecordsDataService.ThousandGroupsCache?.Any(group => group.Id == 0) == true));
+            Open(() => new DrivingRecordsPage());
+            Shows("Stufe null");
+        }
+        finally
+        {
+            Local.Rows($"update ctFahrtenprotokoll set TausenderGruppe = {stage ?? "null"} where _id = {drive.Id}");
+        }
+    }
+
+    [Fact]
+    public void Local_tables_read_with_parameters_convert_to_plain_rows_and_find_rows_by_id()
+    {
+        using var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=:memory:");
+        db.Open();
+        using var command = db.CreateCommand();
+        command.CommandText = "select ? + ?";
+        using (var reader = command.ExecuteReaderWithParams(1, 2))
+        {
+            Assert.True(reader.Read());
+            Assert.Equal(3L, reader.GetInt64(0));
+        }
+
+        NorsavanDataTable<NorsavanDataRow> grounds = NorsavanDataTable<UebungsplatzDataRow>.FromQuery("select 11 as _id, 'Nord' as Bez", command);
+        var added = grounds.AddRow();
+        Assert.Equal("Nord", grounds.GetRow(11)!.AnzeigeSpalte);
+        Assert.Null(grounds.GetRow(12));
+        Assert.Contains(added, grounds);
     }
 
     [Fact]

@@ -23,6 +23,12 @@ public class RelayFormatTests
         Assert.Equal(table.Rows[0].ItemArray, received.DT.Rows[0].ItemArray);
         Assert.All(received.DT.Rows[1].ItemArray, v => Assert.Equal(DBNull.Value, v));
 
+        // Sent on unread with another server GUID, the frame keeps its command and table.
+        var forwarded = WebSocketConnectorDTO.FromBytes(sent.ToBytes)!;
+        forwarded.ServerGUID = "forwarded";
+        var relayed = WebSocketConnectorDTO.FromBytes(forwarded.ToBytes)!;
+        Assert.Equal(("forwarded", "select 1", 2), (relayed.ServerGUID, relayed.CommandString, relayed.DT.Rows.Count));
+
         var empty = WebSocketConnectorDTO.FromBytes(new WebSocketConnectorDTO().ToBytes)!;
         Assert.Equal("", empty.CommandString);
         Assert.Equal(0, empty.DT.Columns.Count);

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Plugin.Firebase.CloudMessaging;
 using RensaZa.Database;
 using RensaZa.Model;
+using RensaZa.Utils;
 using RensaZa.Utils.Api;
 
 namespace RensaZa.Tests;
@@ -49,6 +50,35 @@ public class SignInTests(PhoneFixture fixture) : PhoneTest(fixture)
         Assert.True(Phone.WaitUntil(() => Phone.SystemLog.Contains("Toast: Bitte überprüfen Sie Ihre Internetverbindung und versuchen Sie es erneut")));
         Assert.Null(AuthenticationManager.Inst.CurrentCredential);
         Assert.Contains("NorsavanScannerPage", Phone.Screen());
+    }
+
+    [Fact]
+    public void A_ticket_whose_details_cannot_be_stored_is_signed_off_and_the_scanner_waits_for_the_next_code()
+    {
+        SignOff();
+        var licence = Server("select Lizenz from Ticket where Ticket = 'NO00-GA42'").Single()["Lizenz"]!;
+        Server("update Ticket set Lizenz = null where Ticket = 'NO00-GA42'");
+        try
+        {
+            int Failures() => File.Exists(LogUtils.LogFile) ? File.ReadAllText(LogUtils.LogFile).Split("UpdateTanDetails").Length : 0;
+            var failures = Failures();
+            Scan(Code("NO00-GA42", "Herbst2026"));
+            Assert.True(Phone.WaitUntil(() => Failures() > failures), "the details were stored");
+            Phone.Settle();
+            Assert.Null(AuthenticationManager.Inst.CurrentCredential);
+            Assert.Contains("NorsavanScannerPage", Phone.Screen());
+        }
+        finally
+        {
+            Server("update Ticket set Lizenz = @p0 where Ticket = 'NO00-GA42'", licence);
+        }
+    }
+
+    [Fact]
+    public void Long_compressed_text_comes_back_whole_from_the_cipher()
+    {
+        var text = string.Concat(Enumerable.Range(0, 20000).Select(i => i.ToString()));
+        Assert.Equal(text, NorsavanEncrypting.DecryptByteArrayToString(NorsavanEncrypting.EncryptStringToByteArray(text, true), true));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Reflection;
 using RensaZa.Pages;
 using RensaZa.Utils.Service;
 using RensaZa.Utils.Tracking;
@@ -101,6 +102,24 @@ public class TrackingTests(PhoneFixture fixture) : PhoneTest(fixture)
         Tap("Graz Hauptplatz - Graz Schloßberg - Gratkorn");
         Shows("Strecke 5 Punkte");
         Shows("Ausschnitt 47.10215,15.395");
+    }
+
+    [Fact]
+    public void Leaving_a_recorded_drive_switches_the_gps_off_and_lets_go_of_the_page()
+    {
+        NewDriveMap();
+        Phone.Do("gps 47.0707 15.4383");
+        Tap("[ Start ]");
+        foreach (var fix in Route) Phone.Do(fix);
+        Tap("[ Stop ]");
+        Phone.Do("answer Ja");
+        Phone.Do("back");
+        Phone.Do("answer Verwerfen");
+        Shows("DrivingRecordsPage");
+
+        Assert.False(GeolocatorPlugin.CrossGeolocator.Current.IsListening, "the GPS stayed on");
+        var recorderHandlers = typeof(BindableObject).GetField(nameof(BindableObject.PropertyChanged), BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.DoesNotContain((recorderHandlers.GetValue(TrackRecorder.Inst) as Delegate)?.GetInvocationList() ?? [], handler => handler.Target is TrackingPage);
     }
 
     [Fact]
