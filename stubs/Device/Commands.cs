@@ -22,7 +22,7 @@ public sealed partial class Handset
         type N TEXT              enter TEXT into the field of line N (date dd.MM.yyyy, time HH:mm, stars 0-5)
         sign N                   draw a signature on the pad of line N
         swipe left|right|up|down swipe across the page
-        back | home | open       system back button, home screen, back to the app
+        back | home | open       system back button (closes an open dialog first), home screen, back to the app
         answer TEXT              press the button TEXT of the dialog, popup or action sheet shown
         scan TEXT                the camera sees a code with TEXT
         gps LAT LON [ACCURACY]   a location fix (accuracy in m, default 5)

@@ -1,10 +1,11 @@
+using System.ComponentModel.DataAnnotations;
 using RensaZa.Model;
 using RensaZa.Utils;
 using RensaZa.Views;
 
 namespace RensaZa.Tests;
 
-/// <summary>Rules of the shared helpers: a drive field's validation, grouping.</summary>
+/// <summary>Rules of the shared helpers: a drive's fields and their validation, grouping.</summary>
 public class RulesTests(PhoneFixture fixture) : PhoneTest(fixture)
 {
     [Fact]
@@ -18,6 +19,17 @@ public class RulesTests(PhoneFixture fixture) : PhoneTest(fixture)
             ((IView)entry).IsFocused = false;
             Assert.True(layout.HasError);
             Assert.Equal("Bitte Fahrstrecke angeben", layout.ErrorText);
+        });
+    }
+
+    [Fact]
+    public void A_cleared_reading_is_null_in_the_model_and_then_required()
+    {
+        Phone.Ui.Invoke(() =>
+        {
+            var distance = new Distance(12000, 12035) { AlreadyDriven = null };
+            Assert.Null(distance.AlreadyDriven);
+            Assert.False(Validator.TryValidateObject(distance, new ValidationContext(distance), null, true));
         });
     }
 

@@ -75,7 +75,7 @@ public class TrackingTests(PhoneFixture fixture) : PhoneTest(fixture)
     }
 
     [Fact]
-    public void A_saved_recorded_drive_reopens_with_its_track_in_overview()
+    public void A_saved_recorded_drive_lets_go_of_its_page_and_reopens_with_its_track_in_overview()
     {
         NewDriveMap();
         Phone.Do("gps 47.0707 15.4383");
@@ -98,6 +98,8 @@ public class TrackingTests(PhoneFixture fixture) : PhoneTest(fixture)
         }
         Tap("Speichern");
         Shows("DrivingRecordsPage");
+        var recorderHandlers = typeof(BindableObject).GetField(nameof(BindableObject.PropertyChanged), BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.DoesNotContain((recorderHandlers.GetValue(TrackRecorder.Inst) as Delegate)?.GetInvocationList() ?? [], handler => handler.Target is TrackingPage);
 
         Tap("Graz Hauptplatz - Graz Schloßberg - Gratkorn");
         Shows("Strecke 5 Punkte");
@@ -105,25 +107,7 @@ public class TrackingTests(PhoneFixture fixture) : PhoneTest(fixture)
     }
 
     [Fact]
-    public void Leaving_a_recorded_drive_switches_the_gps_off_and_lets_go_of_the_page()
-    {
-        NewDriveMap();
-        Phone.Do("gps 47.0707 15.4383");
-        Tap("[ Start ]");
-        foreach (var fix in Route) Phone.Do(fix);
-        Tap("[ Stop ]");
-        Phone.Do("answer Ja");
-        Phone.Do("back");
-        Phone.Do("answer Verwerfen");
-        Shows("DrivingRecordsPage");
-
-        Assert.False(GeolocatorPlugin.CrossGeolocator.Current.IsListening, "the GPS stayed on");
-        var recorderHandlers = typeof(BindableObject).GetField(nameof(BindableObject.PropertyChanged), BindingFlags.NonPublic | BindingFlags.Instance)!;
-        Assert.DoesNotContain((recorderHandlers.GetValue(TrackRecorder.Inst) as Delegate)?.GetInvocationList() ?? [], handler => handler.Target is TrackingPage);
-    }
-
-    [Fact]
-    public void Stopping_after_fewer_than_four_fixes_offers_to_discard_the_track()
+    public void Stopping_after_fewer_than_four_fixes_offers_to_discard_the_track_and_leaving_switches_the_gps_off()
     {
         NewDriveMap();
         try
@@ -139,6 +123,10 @@ public class TrackingTests(PhoneFixture fixture) : PhoneTest(fixture)
             Phone.Do("answer Verwerfen");
             Assert.False(TrackRecorder.Inst.IsRecording);
             Shows("[ Start ]");
+
+            if (Phone.Do("back").Contains("Änderungen verwerfen?")) Phone.Do("answer Verwerfen");
+            Shows("DrivingRecordsPage");
+            Assert.False(GeolocatorPlugin.CrossGeolocator.Current.IsListening, "the GPS stayed on after leaving the map");
         }
         finally
         {
