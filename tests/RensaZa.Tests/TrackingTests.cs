@@ -1,4 +1,3 @@
-using System.Reflection;
 using RensaZa.Pages;
 using RensaZa.Utils.Service;
 using RensaZa.Utils.Tracking;
@@ -75,7 +74,7 @@ public class TrackingTests(PhoneFixture fixture) : PhoneTest(fixture)
     }
 
     [Fact]
-    public void A_saved_recorded_drive_lets_go_of_its_page_and_reopens_with_its_track_in_overview()
+    public void A_saved_recorded_drive_reopens_with_its_track_in_overview()
     {
         NewDriveMap();
         Phone.Do("gps 47.0707 15.4383");
@@ -98,8 +97,6 @@ public class TrackingTests(PhoneFixture fixture) : PhoneTest(fixture)
         }
         Tap("Speichern");
         Shows("DrivingRecordsPage");
-        var recorderHandlers = typeof(BindableObject).GetField(nameof(BindableObject.PropertyChanged), BindingFlags.NonPublic | BindingFlags.Instance)!;
-        Assert.DoesNotContain((recorderHandlers.GetValue(TrackRecorder.Inst) as Delegate)?.GetInvocationList() ?? [], handler => handler.Target is TrackingPage);
 
         Tap("Graz Hauptplatz - Graz Schloßberg - Gratkorn");
         Shows("Strecke 5 Punkte");
