@@ -104,11 +104,14 @@ public class DrivingLogTests(PhoneFixture fixture) : PhoneTest(fixture)
         Assert.Contains("Fahrt löschen?", Long("Wird gelöscht"));
         Assert.Contains("Wird gelöscht", Phone.Do("answer Abbrechen"));
         Long("Wird gelöscht");
-        Assert.DoesNotContain("Wird gelöscht", Phone.Do("answer Löschen"));
+        Phone.Do("answer Löschen");
 
+        // A sync that was running, and the refresh it queues, may show the drive again until the deletion is synced.
+        Assert.True(Phone.WaitUntil(() => !Phone.Screen().Contains("Wird gelöscht")), $"the drive stayed on the list:\n{Phone.Screen()}");
         Assert.True(Phone.WaitUntil(() => Server("select InaktivAb from Fahrt where _ID = @p0", drive.Id).SingleOrDefault()?["InaktivAb"] != null),
             "the server did not mark the drive inactive");
-        Assert.Empty(Local.Rows($"select * from ctFahrtenprotokoll where _id = {drive.Id} and InaktivAb is null"));
+        Assert.True(Phone.WaitUntil(() => Local.Rows($"select * from ctFahrtenprotokoll where _id = {drive.Id} and InaktivAb is null").Count == 0),
+            "the local row stayed active");
     }
 
     [Fact]

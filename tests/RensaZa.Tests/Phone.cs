@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Microsoft.Data.Sqlite;
 using RensaZa.Device;
 using RensaZa.Utils.Api;
 
@@ -67,17 +66,6 @@ public abstract class PhoneTest
     }
 
     /// <summary>Rows of the Backend's store (stubs/setup.sh starts it).</summary>
-    protected static List<Dictionary<string, object?>> Server(string sql, params object[] parameters)
-    {
-        using var db = new SqliteConnection($"Data Source={Path.Combine(Environment.GetEnvironmentVariable("RENSAZA_BACKEND_DIR") ?? "/tmp/rensaza-backend", "backend.sqlite")}");
-        db.Open();
-        using var command = db.CreateCommand();
-        command.CommandText = sql;
-        for (var i = 0; i < parameters.Length; i++) command.Parameters.AddWithValue("@p" + i, parameters[i]);
-        using var reader = command.ExecuteReader();
-        var rows = new List<Dictionary<string, object?>>();
-        while (reader.Read())
-            rows.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(reader.GetName, i => reader.IsDBNull(i) ? null : reader.GetValue(i)));
-        return rows;
-    }
+    protected static List<Dictionary<string, object?>> Server(string sql, params object[] parameters) =>
+        SqliteFile.Rows(Path.Combine(Environment.GetEnvironmentVariable("RENSAZA_BACKEND_DIR") ?? "/tmp/rensaza-backend", "backend.sqlite"), sql, parameters);
 }
