@@ -96,20 +96,20 @@ public class WebSocketConnectorDTO
 
             if (myMS == null || myMS.CanRead == false) {
                 myMS = new MemoryStream();
-                var BW = new BinaryWriter(myMS);
-                BW.Write(Version);
-                BW.Write(Response_ID);
-                BW.Write((int)typ);
-                BW.Write(ServerGUID == null ? "" : ServerGUID);
-                BW.Write(Device_ID);
-                BW.Write(InitialDatabase);
+                var writer = new BinaryWriter(myMS);
+                writer.Write(Version);
+                writer.Write(Response_ID);
+                writer.Write((int)typ);
+                writer.Write(ServerGUID == null ? "" : ServerGUID);
+                writer.Write(Device_ID);
+                writer.Write(InitialDatabase);
                 var commandStringBytes = NorsavanCompress.Compress(myCommandString);
-                BW.Write(commandStringBytes.Length);
-                BW.Write(commandStringBytes);
+                writer.Write(commandStringBytes.Length);
+                writer.Write(commandStringBytes);
 
                 var table = DataTableCustomFormatter.Serialize(myDataTable, true);
-                BW.Write(table.Length);
-                BW.Write(table);
+                writer.Write(table.Length);
+                writer.Write(table);
             }
 
             return myMS;
@@ -120,21 +120,21 @@ public class WebSocketConnectorDTO
 
     public static WebSocketConnectorDTO? FromBytes(byte[] bytes)
     {
-        WebSocketConnectorDTO? O = new WebSocketConnectorDTO();
-        O.myMS = new MemoryStream(bytes);
-        O.myBR = new BinaryReader(O.myMS);
+        WebSocketConnectorDTO? dto = new WebSocketConnectorDTO();
+        dto.myMS = new MemoryStream(bytes);
+        dto.myBR = new BinaryReader(dto.myMS);
 
-        O.Version = O.myBR.ReadInt32();
+        dto.Version = dto.myBR.ReadInt32();
 
         // Only version 1 is understood; any other version yields null.
-        if (O.Version == 1) {
-            O.Response_ID = O.myBR.ReadInt64();
-            O.typ = (CommandTyp)O.myBR.ReadInt32();
-            O.ServerGUID = O.myBR.ReadString();
-            O.Device_ID = O.myBR.ReadString();
-            O.InitialDatabase = O.myBR.ReadString();
+        if (dto.Version == 1) {
+            dto.Response_ID = dto.myBR.ReadInt64();
+            dto.typ = (CommandTyp)dto.myBR.ReadInt32();
+            dto.ServerGUID = dto.myBR.ReadString();
+            dto.Device_ID = dto.myBR.ReadString();
+            dto.InitialDatabase = dto.myBR.ReadString();
 
-            return O;
+            return dto;
         }
 
         return null;

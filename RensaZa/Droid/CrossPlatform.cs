@@ -53,8 +53,7 @@ namespace RensaZa.Droid
             // App-specific external storage needs no storage permission and is deleted on
             // uninstall; the call returns null when that storage is unavailable, and then the
             // internal files folder is used.
-            var path = (context.GetExternalFilesDir(null) ?? context.FilesDir)!.AbsolutePath;
-            return path;
+            return (context.GetExternalFilesDir(null) ?? context.FilesDir)!.AbsolutePath;
         }
         /// <summary>
         /// The task completes with the pressed button's text; a dialog dismissed with the back key

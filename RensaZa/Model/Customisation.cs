@@ -269,7 +269,7 @@ public class Customisation : IEquatable<Customisation>
         Dictionary<string, T> dic = new();
 
         SplitPipeFormat(value,
-                        (s1, s2) => dic[s1] = transform(s1, s2));
+                        (label, text) => dic[label] = transform(label, text));
 
         return dic;
     }
@@ -284,28 +284,28 @@ public class Customisation : IEquatable<Customisation>
     {
         foreach (var e in src.Split('|'))
         {
-            int i1 = e.IndexOf('(');
-            int i2 = e.IndexOf(')');
+            int labelStart = e.IndexOf('(');
+            int labelEnd = e.IndexOf(')');
 
-            if (i1 > 0 && i2 > 0)
+            if (labelStart > 0 && labelEnd > 0)
             {
-                string s2 = e.Substring(i1 + 1, i2 - i1 - 1).Trim();
-                string s1 = e.Substring(0, i1).Trim();
+                string label = e.Substring(labelStart + 1, labelEnd - labelStart - 1).Trim();
+                string text = e.Substring(0, labelStart).Trim();
 
-                if (!String.IsNullOrWhiteSpace(s1))
+                if (!String.IsNullOrWhiteSpace(text))
                 {
-                    body(String.IsNullOrWhiteSpace(s2) ? s1 : s2,
-                         s1);
+                    body(String.IsNullOrWhiteSpace(label) ? text : label,
+                         text);
                 }
             }
             else
             {
-                string n = e.Trim();
+                string text = e.Trim();
 
-                if (!String.IsNullOrWhiteSpace(n))
+                if (!String.IsNullOrWhiteSpace(text))
                 {
-                    body(n,
-                         n);
+                    body(text,
+                         text);
                 }
             }
         }

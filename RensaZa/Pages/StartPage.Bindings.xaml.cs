@@ -35,6 +35,6 @@ public partial class StartPage : PageBase
     /// <summary>
     /// A value of 20 gives 20 + 40 = 60.
     /// </summary>
-    public static readonly Func<double, double> GetActionRowSpacing = o => o + (60 + o)/2;
+    public static readonly Func<double, double> GetActionRowSpacing = o => o + (ActionButtonSize + o)/2;
 
 }

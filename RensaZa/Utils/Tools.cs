@@ -146,15 +146,13 @@ namespace RensaZa.Utils
             return new GeoPoint(loc.Latitude, loc.Longitude);
         }
 
-        private static readonly DateTime _date111 = new DateTime(1, 1, 1);
-
         /// <summary>
         /// Counts whole days since day 1 of year 1, and the time of day is dropped. That first day
         /// gives 0 and the day after gives 1.
         /// </summary>
         public static long DatumZuDatumID(this DateTime Tag)
         {
-            return (Tag - _date111).Days;
+            return (Tag - DateTime.MinValue).Days;
         }
 
         public static string CallerMemberName([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
@@ -168,12 +166,12 @@ namespace RensaZa.Utils
         /// </summary>
         public static DateTime DatumIdZuDatum(int DatumID)
         {
-            return _date111.AddDays(DatumID);
+            return DateTime.MinValue.AddDays(DatumID);
         }
 
         public static DateTime DatumIdZuTag(long DatumID)
         {
-            return _date111.AddDays(DatumID);
+            return DateTime.MinValue.AddDays(DatumID);
         }
 
         /// <summary>
