@@ -166,7 +166,7 @@ public static class DbTools
                 command.ExecuteNonQuery();
             }
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }

@@ -10,13 +10,9 @@ public class NORSAVANPolyline : Polyline
     /// </summary>
     public NORSAVANPolyline()
     {
-        var t = DateTime.Now;
         for (var i = 0; i < 24 * 60 * 60; i++)
         {
-            var loc = new Location(0.25, 0.25);
-            Geopath.Add(loc);
+            Geopath.Add(new Location(0.25, 0.25));
         }
-
-        var z = (DateTime.Now - t).TotalMilliseconds;
     }
 }
